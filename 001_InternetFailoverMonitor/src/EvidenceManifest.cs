@@ -1,0 +1,63 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+
+namespace InternetFailover.Monitor;
+
+static class EvidenceManifest
+{
+    public static void Write(string dataDirectory, string logPath, DateTimeOffset now)
+    {
+        string dir = Path.Combine(dataDirectory, "manifests");
+        Directory.CreateDirectory(dir);
+        // OpenOrCreate creates an empty log if none exists, and ReadWrite sharing lets the logger
+        // keep appending while it is hashed.
+        using var stream = new FileStream(logPath, FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite, 65536, FileOptions.SequentialScan);
+        string hash = Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();
+        // The length is read after hashing, so bytes appended during the hash can make it differ
+        // from what the hash covered.
+        long bytes = stream.Length;
+        string? last = LastEventHash(logPath);
+        // One manifest per month: each write replaces that month's file, so only the latest
+        // summary for the month is kept.
+        string path = Path.Combine(dir, $"manifest-{now:yyyy-MM}.json");
+        string temp = path + ".tmp";
+        var record = new
+        {
+            schemaVersion = 1,
+            writtenAt = now,
+            writtenAtUtc = now.UtcDateTime,
+            logFile = Path.GetFileName(logPath),
+            logBytes = bytes,
+            logSha256 = hash,
+            lastLogEventHash = last,
+            signature = (string?)null,
+            trustAnchor = "unsigned-local; external anchoring pending"
+        };
+        // Writing to a temporary file and moving it over the target means readers see either the
+        // old or the new manifest in full.
+        File.WriteAllText(temp, JsonSerializer.Serialize(record));
+        File.Move(temp, path, true);
+    }
+
+    private static string? LastEventHash(string path)
+    {
+        string? last = null;
+        foreach (var line in File.ReadLines(path))
+        {
+            if (!string.IsNullOrWhiteSpace(line))
+            {
+                last = line;
+            }
+        }
+
+        if (last is null)
+        {
+            return null;
+        }
+
+        // The last non-blank line must be valid JSON; a partly written final line makes Parse
+        // throw.
+        using var doc = JsonDocument.Parse(last);
+        return doc.RootElement.TryGetProperty("hash", out var hash) ? hash.GetString() : null;
+    }
+}
