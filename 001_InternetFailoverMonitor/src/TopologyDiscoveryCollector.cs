@@ -36,7 +36,7 @@ internal static partial class TopologyDiscoveryCollector
             var nic = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(x => x.Name.Equals(adapterName, StringComparison.OrdinalIgnoreCase));
             var nodes = new List<TopologyNode>
             {
-                new(TopologyRole.ThisComputer, "Windows endpoint", null, null, EvidenceConfidence.High, new[]{new TopologyEvidence(EvidenceSource.WindowsApi, "Collected from local Windows networking APIs")}, null, true)
+                new(TopologyRole.Endpoint, "Windows endpoint", null, null, EvidenceConfidence.High, new[]{new TopologyEvidence(EvidenceSource.WindowsApi, "Collected from local Windows networking APIs")}, null, true)
             };
             nodes.Add(new(TopologyRole.LanInterface, nic == null ? "LAN interface" : FriendlyInterface(nic), null, null,
                 nic == null ? EvidenceConfidence.Unknown : EvidenceConfidence.High,
@@ -92,7 +92,7 @@ internal static partial class TopologyDiscoveryCollector
                 var name = model is null ? mfg + " gateway/firewall" : mfg + " " + (mfg.Contains("Fortinet", StringComparison.OrdinalIgnoreCase) ? "FortiGate " : "") + model;
                 localFingerprint = new GatewayFingerprint(mfg, model, name, EvidenceConfidence.High, evidence);
             }
-            nodes.Add(new(TopologyRole.Gateway, localFingerprint!.DisplayName, localFingerprint.Manufacturer, localFingerprint.Model, localFingerprint.Confidence, localFingerprint.Evidence, null, gatewayHealthy));
+            nodes.Add(new(TopologyRole.RouterFirewall, localFingerprint!.DisplayName, localFingerprint.Manufacturer, localFingerprint.Model, localFingerprint.Confidence, localFingerprint.Evidence, null, gatewayHealthy));
 
             // Only non-link-local IPv6 addresses count as global capability; a missing adapter
             // yields false.
@@ -106,7 +106,7 @@ internal static partial class TopologyDiscoveryCollector
             // A missing trace is analyzed as an empty hop list, so the ISP node falls back to
             // Unknown confidence with no evidence.
             var structure = TopologyPathInterpreter.Analyze(trace?.Hops.Select(x => (x.Ttl, x.Address, x.Responded)) ?? Array.Empty<(int, string, bool)>());
-            nodes.Add(new(TopologyRole.IspAccess,
+            nodes.Add(new(TopologyRole.AccessEquipment,
                 structure.CarrierNatHops > 0 ? "Carrier-grade NAT / ISP access layer" :
                 structure.DoubleNatLikely ? "Additional private gateway/NAT or ISP access equipment" : "Upstream ISP access equipment",
                 null, null,
@@ -123,14 +123,14 @@ internal static partial class TopologyDiscoveryCollector
             if (attribution.Asn is not null || attribution.Organization is not null)
                 attributionEvidence.Add(new TopologyEvidence(EvidenceSource.PublicAttribution, $"Public exit attributed to AS{attribution.Asn}: {attribution.Organization}"));
             // An owner-supplied ISP name takes precedence over public attribution, and the
-            // confidence chain below mirrors that order: High, then Medium with an ASN, Low with
+            // confidence chain below mirrors that order: High, then Moderate with an ASN, Low with
             // only a public hop, otherwise Unknown.
             var isp = string.IsNullOrWhiteSpace(reportedIspName) ? attribution.Organization ?? "ISP access/edge network" : reportedIspName.Trim();
-            nodes.Add(new(TopologyRole.InternetEdge, isp, attribution.Organization, attribution.Asn is null ? null : $"AS{attribution.Asn}", string.IsNullOrWhiteSpace(reportedIspName) ? attribution.Asn is not null ? EvidenceConfidence.Medium : firstPublic is null ? EvidenceConfidence.Unknown : EvidenceConfidence.Low : EvidenceConfidence.High, attributionEvidence, firstPublic is null ? "No responding public hop was available for credential-free attribution." : null));
+            nodes.Add(new(TopologyRole.IspNetwork, isp, attribution.Organization, attribution.Asn is null ? null : $"AS{attribution.Asn}", string.IsNullOrWhiteSpace(reportedIspName) ? attribution.Asn is not null ? EvidenceConfidence.Moderate : firstPublic is null ? EvidenceConfidence.Unknown : EvidenceConfidence.Low : EvidenceConfidence.High, attributionEvidence, firstPublic is null ? "No responding public hop was available for credential-free attribution." : null));
 
             nodes.Add(new(TopologyRole.InternetDestination, "Internet measurement destination",
                 null, null,
-                trace?.Hops.Any(x => x.Responded) == true ? EvidenceConfidence.Medium : EvidenceConfidence.Unknown,
+                trace?.Hops.Any(x => x.Responded) == true ? EvidenceConfidence.Moderate : EvidenceConfidence.Unknown,
                 trace?.Hops.Any(x => x.Responded) == true ? new[]{new TopologyEvidence(EvidenceSource.PathTrace, "Bounded path trace produced responding hops")} : Array.Empty<TopologyEvidence>(),
                 routedIpv6 ? "Both IPv4 and IPv6 routed paths produced responding hops." : hasIpv6Corporate ? "The LAN has global IPv6 capability, but no responding IPv6 routed path was confirmed." : null));
 

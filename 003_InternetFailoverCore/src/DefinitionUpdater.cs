@@ -38,7 +38,11 @@ public static class DefinitionUpdater
             byte[] signature = Convert.FromBase64String(System.Text.Encoding.ASCII.GetString(await GetBoundedAsync(ManifestUrl + ".sig", 1024, token)).Trim());
             // The signature covers the exact manifest bytes, so verification must happen before
             // parsing and nothing parsed is trusted earlier.
+#if NETFRAMEWORK
+            throw new PlatformNotSupportedException("Definition signatures are verified by the monitoring service.");
+#else
             using (var key = ECDsa.Create()) { key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(PublicKeySpkiBase64), out _); if (!key.VerifyData(manifest, signature, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence)) throw new CryptographicException("Definition signature verification failed."); }
+#endif
             using var doc = JsonDocument.Parse(manifest);
             var root = doc.RootElement;
             if (root.GetProperty("schemaVersion").GetInt32() != 1) throw new InvalidDataException("Unsupported definition schema.");
@@ -109,7 +113,7 @@ public static class DefinitionUpdater
                 }
                 // current.json is written only after the target folder holds verified files, so it
                 // never points at an incomplete generation.
-                AtomicJsonFile.Write(Path.Combine(RootDirectory, "current.json"), JsonSerializer.Serialize(new { version, path = target, hashes = installedHashes }));
+                AtomicJsonFile.Write(Path.Combine(RootDirectory, "current.json"), JsonSerializer.Serialize(new { version, directory = target, hashes = installedHashes }));
                 // LastUpdatedUtc advances only when the version rises; a recheck of the same
                 // version keeps the earlier time.
                 return Save(new("current", version, DateTimeOffset.UtcNow, version > installed ? DateTimeOffset.UtcNow : ReadStatus().LastUpdatedUtc, version > installed ? "Hardware knowledge updated." : "Hardware knowledge is current."));
@@ -161,9 +165,10 @@ public static class DefinitionUpdater
     {
         using var response = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, token); response.EnsureSuccessStatusCode();
         if (response.Content.Headers.ContentLength > maximum) throw new InvalidDataException("Definition response is too large.");
-        await using var input = await response.Content.ReadAsStreamAsync(token); using var output = new MemoryStream(); var buffer = new byte[16 * 1024]; int total = 0; int shortCount;
+        using var input = await response.Content.ReadAsStreamAsync(token); using var output = new MemoryStream(); var buffer = new byte[16 * 1024]; int total = 0; int shortCount;
         while ((shortCount = await input.ReadAsync(buffer, token)) > 0) { total += shortCount; if (total > maximum) throw new InvalidDataException("Definition response is too large."); output.Write(buffer, 0, shortCount); }
         return output.ToArray();
     }
     static HttpClient CreateClient() { var client = new HttpClient { Timeout = TimeSpan.FromSeconds(20) }; client.DefaultRequestHeaders.UserAgent.ParseAdd("NorleZo-Definitions/1.0"); return client; }
 }
+public sealed record DefinitionUpdateStatus(string State, int Version, DateTimeOffset? LastCheckedUtc, DateTimeOffset? LastUpdatedUtc, string Message);

@@ -27,7 +27,7 @@ public static class EquipmentObservationFactory
     {
         // A prefix with fewer than six hex digits becomes null instead of being stored partially.
         string prefix = new string((observation.OuiPrefix ?? "").Where(Uri.IsHexDigit).Take(6).ToArray()).ToUpperInvariant();
-        string[] bounded = [observation.Server, observation.Title, observation.CertificateSubject, observation.CertificateIssuer]
+        string[] bounded = new[] { observation.Server, observation.Title, observation.CertificateSubject, observation.CertificateIssuer }
             .Select(x => x is null ? "" : x[..Math.Min(x.Length, 256)]).ToArray();
         string metadata = string.Join(" ", bounded);
         // Names must stand as whole words, so "ASUS" inside a longer token does not match; the

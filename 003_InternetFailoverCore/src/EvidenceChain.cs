@@ -16,7 +16,7 @@ public sealed class EvidenceChain
     public string Create(string eventName, object data, DateTimeOffset timestamp, long monotonicMilliseconds)
     {
         long sequence = ++_sequence;
-        var envelope = new { schemaVersion = 2, timestamp, timestampUtc = timestamp.UtcDateTime, monotonicMilliseconds, sessionId = _sessionId, sequence, previousHash = _previousHash, @event = eventName, data };
+        var envelope = new { schemaVersion = 2, timestamp, timestampUtc = timestamp.UtcDateTime, monotonicMilliseconds, sessionId = _sessionId, sequence, previousHash = _previousHash, eventName, data };
         string material = JsonSerializer.Serialize(envelope);
         string hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(material))).ToLowerInvariant();
         _previousHash = hash;

@@ -40,7 +40,7 @@ internal static class UiDiagnosticLog
                 // Once a day's file reaches 5 MiB, further events for that day are dropped rather
                 // than rotated.
                 if (File.Exists(path) && new FileInfo(path).Length >= DailyCap) return;
-                var line = JsonSerializer.Serialize(new { timestampUtc = DateTimeOffset.UtcNow, @event = eventName, detail });
+                var line = JsonSerializer.Serialize(new { timestampUtc = DateTimeOffset.UtcNow, eventName, detail });
                 File.AppendAllText(path, line + Environment.NewLine, new UTF8Encoding(false));
             }
         }
