@@ -46,5 +46,20 @@ internal static partial class DnsProtocolCollector{
             return new(server,role,tcp ? "TCP" : "UDP",(flags & 32768) != 0 && code == 0 && (answers > 0 || authorities > 0),Math.Round(clock.Elapsed.TotalMilliseconds,1),code,answers,null);
         } catch(Exception ex){return new(server,role,tcp ? "TCP" : "UDP",false,Math.Round(clock.Elapsed.TotalMilliseconds,1),null,null,ex is OperationCanceledException ? "timeout" : ex.GetType().Name);}
     }
+    /// <summary>
+    /// One question of class IN: the 12-byte header (id, RD flag, one question) followed by the
+    /// name as length-prefixed labels, the type and the class.
+    /// </summary>
+    internal static byte[] BuildQuery(ushort id,string name,ushort type,bool recursionDesired){
+        var labels = name.TrimEnd('.').Split('.',StringSplitOptions.RemoveEmptyEntries);
+        if(labels.Any(x => x.Length > 63)) throw new ArgumentException("DNS label too long",nameof(name));
+        var query = new byte[12 + labels.Sum(x => x.Length + 1) + 1 + 4];
+        BinaryPrimitives.WriteUInt16BigEndian(query,id); BinaryPrimitives.WriteUInt16BigEndian(query.AsSpan(2),(ushort)(recursionDesired ? 0x0100 : 0)); BinaryPrimitives.WriteUInt16BigEndian(query.AsSpan(4),1);
+        var offset = 12;
+        foreach(var label in labels){ query[offset++] = (byte)label.Length; offset += System.Text.Encoding.ASCII.GetBytes(label,query.AsSpan(offset)); }
+        query[offset++] = 0;
+        BinaryPrimitives.WriteUInt16BigEndian(query.AsSpan(offset),type); BinaryPrimitives.WriteUInt16BigEndian(query.AsSpan(offset + 2),1);
+        return query;
+    }
     internal sealed record Probe(string Server,string Role,string Protocol,bool Success,double ElapsedMs,int? ResponseCode,int? AnswerCount,string? Error);
 }

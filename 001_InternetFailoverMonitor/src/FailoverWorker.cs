@@ -193,7 +193,7 @@ public sealed class FailoverWorker(IHostApplicationLifetime lifetime) : Backgrou
                 // A cellular selection counts as a failure only when the backup is also unhealthy;
                 // primary or DNS failure always counts.
                 var observedFailure = !primary.Healthy || !dns.Healthy ||
-                    (decision.SelectedPath == ActivePath.PrimaryCellular && !backup.Healthy);
+                    (decision.SelectedPath == ActivePath.Backup && !backup.Healthy);
                 // Failure detail is rate limited to once per 15 seconds so a long outage does not
                 // write an observation every cycle.
                 var urgentFailure = observedFailure && now - _lastFailureDetail >= TimeSpan.FromSeconds(15);
@@ -717,7 +717,7 @@ public sealed class FailoverWorker(IHostApplicationLifetime lifetime) : Backgrou
     /// </summary>
     private async Task ApplyAndVerify(ActivePath path, CancellationToken token)
     {
-        var backupMetric = path == ActivePath.PrimaryCellular ? _config.BackupActiveMetric : _config.BackupStandbyMetric;
+        var backupMetric = path == ActivePath.Backup ? _config.BackupActiveMetric : _config.BackupStandbyMetric;
         Log("route-change-request", new { path, backupMetric, dryRun = _config.DryRun });
         if (_config.DryRun) return;
         await SetMetric(_config.PrimaryAdapter, _config.PrimaryMetric, token);

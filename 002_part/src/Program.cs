@@ -13,7 +13,7 @@ var lines = new List<string>();
 foreach (var file in Directory.EnumerateFiles(Path.Combine(data, "logs", "archive"), "events-*.parquet").Order())
 {
     await using var stream = File.OpenRead(file);
-    using var reader = await ParquetReader.CreateAsync(stream, leaveStreamOpen: true);
+    await using var reader = await ParquetReader.CreateAsync(stream, leaveStreamOpen: true);
     var field = reader.Schema.DataFields.Single(x => x.Name == "raw_json");
     for (var i = 0; i < reader.RowGroupCount; i++)
     {

@@ -1,0 +1,109 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using InternetFailover.Monitor;
+using Xunit;
+
+namespace InternetFailover.Tests;
+
+public class MonitorTests
+{
+    [Fact]
+    public void Endpoint_health_command_prints_the_snapshot()
+    {
+        var (exitCode, output, _) = Programs.Run("InternetFailover.Monitor", "--endpoint-health");
+        Assert.Equal(0, exitCode);
+        using var snapshot = JsonDocument.Parse(output);
+        Assert.Equal(1, snapshot.RootElement.GetProperty("SchemaVersion").GetInt32());
+        Assert.False(string.IsNullOrEmpty(snapshot.RootElement.GetProperty("Hardware").GetProperty("OsCaption").GetString()));
+        Assert.Equal("Normal", snapshot.RootElement.GetProperty("Assessment").GetProperty("State").GetString());
+    }
+
+    [Fact]
+    public void Dns_query_is_one_question_on_the_wire()
+    {
+        Assert.Equal(
+            [0x12, 0x34, 0x01, 0x00, 0, 1, 0, 0, 0, 0, 0, 0, 3, (byte)'w', (byte)'w', (byte)'w', 6, (byte)'g', (byte)'o', (byte)'o', (byte)'g', (byte)'l', (byte)'e', 3, (byte)'c', (byte)'o', (byte)'m', 0, 0, 1, 0, 1],
+            DnsProtocolCollector.BuildQuery(0x1234, "www.google.com", 1, true));
+        Assert.Equal([0, 7, 0, 0, 0, 1, 0, 0, 0, 0, 0, 0, 3, (byte)'c', (byte)'o', (byte)'m', 0, 0, 2, 0, 1], DnsProtocolCollector.BuildQuery(7, "com.", 2, false));
+    }
+
+    [Fact]
+    public void Docsis_page_gives_product_connection_and_first_locked_channel()
+    {
+        const string page = """
+            <table><tr><td>Model Name:</td><td>S34</td></tr><tr><td>Firmware Version</td><td>AT01.01.010</td></tr>
+            <tr><td>Internet Connection</td><td>Connected</td></tr></table>
+            <table><tr><th>Channel ID</th><th>Lock Status</th><th>Frequency</th><th>Power</th><th>SNR/MER</th></tr>
+            <tr><td>9</td><td>Not Locked</td><td>0 Hz</td><td>0.0 dBmV</td><td>0.0 dB</td></tr>
+            <tr><td>5</td><td>Locked</td><td>597000000 Hz</td><td>-2.4 dBmV</td><td>41.2 dB</td></tr></table>
+            """;
+        var snapshot = ArrisDocsisCollector.Parse(page, 1);
+        Assert.Equal(new ArrisDocsisCollector.Snapshot(true, "S34", "AT01.01.010", "Connected", 597000000, -2.4, 41.2, 1, null), snapshot);
+        Assert.False(ArrisDocsisCollector.Parse("<html><title>Login</title></html>", 1).Valid);
+    }
+
+    /// <summary>Answers one HTTP request on loopback with the given status line, or never answers.</summary>
+    static (Uri Uri, Task Served) Serve(string? status)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var served = Task.Run(async () =>
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            var buffer = new byte[4096];
+            await stream.ReadAsync(buffer);
+            if (status is null) await Task.Delay(3000);
+            else await stream.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 {status}\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"));
+            listener.Stop();
+        });
+        return (new Uri($"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/generate_204"), served);
+    }
+
+    [Fact]
+    public async Task Bound_probe_reports_status_timing_and_failures()
+    {
+        var (uri, served) = Serve("204 No Content");
+        var ok = await BoundHttpProbe.RunAsync(IPAddress.Loopback, new("endpoint-1", uri), TimeSpan.FromSeconds(5), CancellationToken.None);
+        await served;
+        Assert.Equal(("endpoint-1", true, "HTTP 204"), (ok.Name, ok.Success, ok.Detail));
+        Assert.True(ok.TcpConnectMs >= 0 && ok.TimeToFirstByteMs >= ok.TcpConnectMs && ok.TlsAndServerMs >= 0);
+
+        (uri, served) = Serve("503 Service Unavailable");
+        var failed = await BoundHttpProbe.RunAsync(IPAddress.Loopback, new("endpoint-1", uri), TimeSpan.FromSeconds(5), CancellationToken.None);
+        await served;
+        Assert.Equal((false, "HTTP 503"), (failed.Success, failed.Detail));
+
+        (uri, served) = Serve(null);
+        var slow = await BoundHttpProbe.RunAsync(IPAddress.Loopback, new("endpoint-1", uri), TimeSpan.FromMilliseconds(300), CancellationToken.None);
+        Assert.Equal((false, "timeout"), (slow.Success, slow.Detail));
+        await served;
+
+        var refused = await BoundHttpProbe.RunAsync(IPAddress.Loopback, new("endpoint-1", uri), TimeSpan.FromSeconds(5), CancellationToken.None);
+        Assert.False(refused.Success);
+        Assert.DoesNotContain("HTTP ", refused.Detail);
+    }
+
+    [Fact]
+    public void Feeder_sidecar_is_live_only_when_fresh_active_and_owned()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "adsb-live-a1.json");
+        var now = DateTimeOffset.UtcNow;
+        FeederDiagnostics.LiveInfo Read(object sidecar, string role = "adsb", int port = 0)
+        {
+            File.WriteAllText(path, JsonSerializer.Serialize(sidecar));
+            return FeederDiagnostics.Live(role, "a1", port, now, path);
+        }
+        Assert.Equal(new FeederDiagnostics.LiveInfo("fresh", -1, 12.5), Read(new { role = "adsb", receiverId = "a1", active = true, updatedAt = now.AddSeconds(1), messagesPerSecond = 12.5 }));
+        Assert.Equal("stale", Read(new { role = "adsb", receiverId = "a1", active = true, updatedAt = now.AddSeconds(-6), messagesPerSecond = 12.5 }).State);
+        Assert.Equal("inactive", Read(new { role = "adsb", receiverId = "a1", active = false, updatedAt = now, messagesPerSecond = 1 }).State);
+        Assert.Equal("invalid", Read(new { role = "uat", receiverId = "a1", active = true, updatedAt = now, messagesPerSecond = 1 }).State);
+        Assert.Equal("fresh", Read(new { localPort = 5555, active = true, updatedAt = now, messagesPerSecond = 3.0 }, "vdl2", 5555).State);
+        Assert.Equal("invalid", Read(new { localPort = 5556, active = true, updatedAt = now, messagesPerSecond = 3.0 }, "vdl2", 5555).State);
+        Assert.Equal("unsupported", FeederDiagnostics.Live("adsb", "../x", 0, now, path).State);
+        File.Delete(path);
+        Assert.Equal("missing", FeederDiagnostics.Live("adsb", "a1", 0, now, path).State);
+    }
+}
