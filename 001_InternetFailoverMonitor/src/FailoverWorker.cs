@@ -866,7 +866,7 @@ public sealed class FailoverWorker(IHostApplicationLifetime lifetime) : Backgrou
     {
         var status = new
         {
-            updatedAt = DateTimeOffset.Now,
+            timestamp = DateTimeOffset.Now,
             primaryHealthy = primary.Healthy,
             backupHealthy = backup.Healthy,
             selectedPath = decision.SelectedPath.ToString(),
@@ -1041,7 +1041,8 @@ public sealed class FailoverWorker(IHostApplicationLifetime lifetime) : Backgrou
             _lastTransportCountersAt = now;
             Log("transport-counters", _transportCounters);
         }
-        catch (NetworkInformationException ex)
+        // Some counters (resets sent, UDP discards) are unavailable outside Windows.
+        catch (Exception ex) when (ex is NetworkInformationException or PlatformNotSupportedException)
         {
             Log("transport-counters", new { ex.Message });
         }

@@ -106,4 +106,39 @@ public class MonitorTests
         File.Delete(path);
         Assert.Equal("missing", FeederDiagnostics.Live("adsb", "a1", 0, now, path).State);
     }
+
+    [Fact]
+    public void Tracert_output_gives_hops_best_times_and_silent_hops()
+    {
+        const string output = "\r\nTracing route to 1.1.1.1 over a maximum of 12 hops\r\n\r\n  1    <1 ms    <1 ms    <1 ms  192.168.100.1\r\n  2     *        *        *     Request timed out.\r\n  3    14 ms    12 ms     *     100.64.0.1\r\n\r\nTrace complete.\r\n";
+        Assert.Equal([new(1, "192.168.100.1", 1, true), new(2, null, null, false), new(3, "100.64.0.1", 12, true)], PathTraceCollector.ParseOutput(output, AddressFamily.InterNetwork));
+        Assert.Equal("2606:4700:4700::1111", PathTraceCollector.ParseOutput("  4    20 ms    21 ms    19 ms  2606:4700:4700::1111", AddressFamily.InterNetworkV6).Single().Address);
+    }
+
+    [Fact]
+    public async Task Route_and_clock_tools_are_read_from_their_windows_layout()
+    {
+        var tools = Directory.CreateTempSubdirectory().FullName;
+        void Tool(string name, string script)
+        {
+            File.WriteAllText(Path.Combine(tools, name), "#!/bin/sh\n" + script);
+            File.SetUnixFileMode(Path.Combine(tools, name), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        }
+        Tool("route.exe", "printf 'Active Routes:\\n          0.0.0.0          0.0.0.0      172.20.10.1     172.20.10.2     50\\n        127.0.0.0        255.0.0.0         On-link         127.0.0.1    331\\n          0.0.0.0          0.0.0.0    192.168.100.1   192.168.100.10     25\\n'\n");
+        Tool("w32tm.exe", "printf 'Stratum: 1 (primary reference)\\nSource: Local CMOS Clock\\nLast Successful Sync Time: 1/1/2026 1:02:03 AM\\n'\n");
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", tools + ":" + path);
+        try
+        {
+            var route = await RouteAttributionCollector.ReadAsync("Nord", "", null!, _ => Task.FromResult("198.51.100.7"), CancellationToken.None);
+            Assert.Equal([new("192.168.100.1", "192.168.100.10", 25), new("172.20.10.1", "172.20.10.2", 50)], route.DefaultRoutes);
+            Assert.Equal(("DirectOrUnknown", "198.51.100.7"), (route.EffectivePath, route.PublicIpv4));
+            var clock = await ClockStatusCollector.ReadAsync(CancellationToken.None);
+            Assert.Equal(new ClockStatusCollector.Result(false, "Local CMOS Clock", "1 (primary reference)", "1/1/2026 1:02:03 AM", null), clock);
+            Tool("w32tm.exe", "echo 'The service has not been started.' >&2; exit 1\n");
+            var failed = await ClockStatusCollector.ReadAsync(CancellationToken.None);
+            Assert.Equal((false, "The service has not been started."), (failed.Synchronized, failed.Error));
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
 }
