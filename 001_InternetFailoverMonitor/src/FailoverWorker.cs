@@ -373,7 +373,7 @@ public sealed class FailoverWorker(IHostApplicationLifetime lifetime) : Backgrou
     private void DrainClientDiagnostics()
     {
         if (_uploader is null) return;
-        var directory = Path.Combine(_config.DataDirectory, "upload", "diagnostics-pending");
+        var directory = Path.Combine(_config.DataDirectory, "queue", "diagnostics-pending");
         if (!Directory.Exists(directory)) return;
         foreach (var file in Directory.EnumerateFiles(directory, "*.json")
                                       .OrderBy(x => x)
@@ -391,9 +391,9 @@ public sealed class FailoverWorker(IHostApplicationLifetime lifetime) : Backgrou
                 }
                 using var document = JsonDocument.Parse(File.ReadAllText(file));
                 var root = document.RootElement;
-                // A missing or unparsable atUtc falls back to the current time instead of dropping
-                // the entry.
-                var at = root.TryGetProperty("atUtc", out var value) && value.TryGetDateTimeOffset(out var parsed) ? parsed : DateTimeOffset.UtcNow;
+                // A missing or unparsable timestampUtc falls back to the current time instead of
+                // dropping the entry.
+                var at = root.TryGetProperty("timestampUtc", out var value) && value.TryGetDateTimeOffset(out var parsed) ? parsed : DateTimeOffset.UtcNow;
                 _uploader.Enqueue("client-diagnostic", JsonSerializer.Deserialize<object>(root.GetRawText()), at);
                 File.Delete(file);
             }
@@ -453,7 +453,7 @@ public sealed class FailoverWorker(IHostApplicationLifetime lifetime) : Backgrou
                     // event.
                     var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(line)));
                     if (!seen.Add(hash)) continue;
-                    var at = root.TryGetProperty("atUtc", out var atElement) &&
+                    var at = root.TryGetProperty("timestampUtc", out var atElement) &&
                         atElement.TryGetDateTimeOffset(out var parsed) ? parsed : now;
                     var detail = root.TryGetProperty("detail", out var detailElement)
                         ? detailElement.GetRawText() : "";

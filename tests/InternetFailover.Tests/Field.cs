@@ -12,6 +12,7 @@ namespace InternetFailover.Tests;
 public sealed class FieldFixture : IDisposable
 {
     public static readonly string Root = FindRoot();
+    public static readonly string State = Environment.GetEnvironmentVariable("FIELD_STATE") ?? "/run/ifo-field";
     readonly bool _started;
 
     public FieldFixture()

@@ -6,23 +6,23 @@ using Xunit;
 namespace InternetFailover.Tests;
 
 /// <summary>
-/// One bounded run of the service as Program.cs hosts it, inside the field: healthy, then the
-/// primary taken down, then brought back.
+/// One bounded run of the service as Program.cs hosts it, inside the field, driven by a script
+/// that waits for its events and changes the field.
 /// </summary>
 public sealed class ServiceRun
 {
     public readonly string Data = Directory.CreateTempSubdirectory("service-data-").FullName;
-    public JsonDocument? HealthyStatus, OutageStatus;
+    public readonly string Status;
     public readonly int ExitCode;
 
-    public ServiceRun()
+    public ServiceRun(Dictionary<string, object> settings, Action<ServiceRun> before, Action<ServiceRun> during)
     {
+        Status = Path.Combine(Data, "status.json");
         Directory.CreateDirectory(Path.Combine(Data, "identity"));
-        var service = FieldFixture.ServiceCopy(new
-        {
-            DryRun = true, MaxIterations = 25, ProbeIntervalSeconds = 2, DataDirectory = Data, TopologyDiscoveryJitterSeconds = 0,
-            CapacityTestRunOnStartup = true, CapacityDownloadMegabytes = 1, CapacityUploadMegabytes = 1, RecoverySuccessesRequired = 2, HoldDownSeconds = 4
-        });
+        settings["DataDirectory"] = Data;
+        settings["UploadTokenPath"] = Path.Combine(Data, "identity", "upload.token");
+        var service = FieldFixture.ServiceCopy(settings);
+        before(this);
         var start = new ProcessStartInfo("bash") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var argument in new[] { Path.Combine(FieldFixture.Root, "stubs", "field", "run"), "dotnet", Path.Combine(service, "InternetFailover.Monitor.dll") }) start.ArgumentList.Add(argument);
         using var process = Process.Start(start)!;
@@ -30,18 +30,7 @@ public sealed class ServiceRun
         process.ErrorDataReceived += (_, _) => { };
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
-        var reader = new StatusSnapshotReader();
-        var status = Path.Combine(Data, "status.json");
-
-        WaitFor("capacity-test");
-        WaitFor("observation");
-        while (!File.Exists(status)) Thread.Sleep(200);
-        HealthyStatus = reader.Read(status, DateTimeOffset.Now);
-        FieldFixture.Primary("down");
-        WaitFor("route-change-request", 1);
-        OutageStatus = JsonDocument.Parse(File.ReadAllText(status));
-        FieldFixture.Primary("up");
-        WaitFor("route-change-request", 0);
+        during(this);
         if (!process.WaitForExit(180_000)) process.Kill(true);
         ExitCode = process.ExitCode;
     }
@@ -56,21 +45,41 @@ public sealed class ServiceRun
 
     public JsonElement Last(string name) => Events().Last(e => e.Name == name).Data;
 
-    void WaitFor(string name, int? path = null)
+    public void WaitFor(string name, int? path = null) => WaitUntil(name, () => Directory.Exists(Path.Combine(Data, "logs", "current")) && Events().Any(e => e.Name == name && (path is null || e.Data.GetProperty("path").GetInt32() == path)));
+
+    public static void WaitUntil(string what, Func<bool> condition)
     {
         for (var waited = 0; waited < 240; waited++)
         {
-            if (Directory.Exists(Path.Combine(Data, "logs", "current")) && Events().Any(e => e.Name == name && (path is null || e.Data.GetProperty("path").GetInt32() == path))) return;
+            if (condition()) return;
             Thread.Sleep(500);
         }
-        throw new TimeoutException($"no {name} event within two minutes");
+        throw new TimeoutException($"no {what} within two minutes");
     }
 }
 
 [Collection("field")]
 public class FieldTests
 {
-    static readonly Lazy<ServiceRun> Run = new(() => new ServiceRun());
+    static JsonDocument? HealthyStatus, OutageStatus;
+
+    /// <summary>The shipped settings with DryRun on: healthy, the primary down, then back.</summary>
+    static readonly Lazy<ServiceRun> Run = new(() => new ServiceRun(new()
+    {
+        ["DryRun"] = true, ["MaxIterations"] = 25, ["ProbeIntervalSeconds"] = 2, ["TopologyDiscoveryJitterSeconds"] = 0,
+        ["CapacityTestRunOnStartup"] = true, ["CapacityDownloadMegabytes"] = 1, ["CapacityUploadMegabytes"] = 1, ["RecoverySuccessesRequired"] = 2, ["HoldDownSeconds"] = 4
+    }, _ => { }, run =>
+    {
+        run.WaitFor("capacity-test");
+        run.WaitFor("observation");
+        ServiceRun.WaitUntil("status.json", () => File.Exists(run.Status));
+        HealthyStatus = new StatusSnapshotReader().Read(run.Status, DateTimeOffset.Now);
+        FieldFixture.Primary("down");
+        run.WaitFor("route-change-request", 1);
+        OutageStatus = JsonDocument.Parse(File.ReadAllText(run.Status));
+        FieldFixture.Primary("up");
+        run.WaitFor("route-change-request", 0);
+    }));
 
     [Fact]
     public void Discover_topology_prints_the_path_from_this_computer_to_the_internet()
@@ -90,9 +99,9 @@ public class FieldTests
     {
         var run = Run.Value;
         Assert.Equal(0, run.ExitCode);
-        var healthy = run.HealthyStatus!.RootElement;
+        var healthy = HealthyStatus!.RootElement;
         Assert.Equal((true, true, "Primary"), (healthy.GetProperty("primaryHealthy").GetBoolean(), healthy.GetProperty("backupHealthy").GetBoolean(), healthy.GetProperty("selectedPath").GetString()));
-        var outage = run.OutageStatus!.RootElement;
+        var outage = OutageStatus!.RootElement;
         Assert.Equal((false, true, "Backup"), (outage.GetProperty("primaryHealthy").GetBoolean(), outage.GetProperty("backupHealthy").GetBoolean(), outage.GetProperty("selectedPath").GetString()));
 
         var events = run.Events();

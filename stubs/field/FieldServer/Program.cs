@@ -1,6 +1,7 @@
 // Stand-in for the outside servers the service reaches: it runs inside the field's "beyond"
 // namespace (stubs/field/up), where every fixed address the code names sits on the loopback.
-// HTTPS on 443 and HTTP on 80 answer by host name; DNS answers on UDP and TCP port 53.
+// HTTPS on 443 and HTTP on 80 answer by host name (probe targets, capacity test, ipinfo, ipify,
+// the upload collector, and files under sites/<host>/); DNS answers on UDP and TCP port 53.
 // Usage: FieldServer <state directory>   (the directory holds field.crt/field.key and sites/)
 using System.Buffers.Binary;
 using System.Net;
@@ -24,6 +25,12 @@ builder.WebHost.ConfigureKestrel(kestrel =>
 });
 var app = builder.Build();
 var sites = Path.Combine(state, "sites");
+var collector = Path.Combine(state, "collector");
+Directory.CreateDirectory(collector);
+var registrations = Path.Combine(collector, "registrations.jsonl");
+var tokens = File.Exists(registrations)
+    ? File.ReadLines(registrations).Select(line => System.Text.Json.JsonDocument.Parse(line).RootElement.GetProperty("token").GetString()!).ToHashSet()
+    : [];
 
 app.Run(async context =>
 {
@@ -60,6 +67,11 @@ app.Run(async context =>
             await response.WriteAsync(caller);
             return;
     }
+    if (host == "collector.example" && request.Method == "POST")
+    {
+        await Collect(context);
+        return;
+    }
     // Everything else is a file under sites/<host>/ (the modem pages, the update server's files).
     var root = Path.GetFullPath(Path.Combine(sites, host));
     var file = Path.GetFullPath(Path.Combine(root, request.Path.Value!.TrimStart('/') is "" ? "index.html" : request.Path.Value.TrimStart('/')));
@@ -71,6 +83,30 @@ app.Run(async context =>
 // One UDP socket per resolver address, so each answer leaves from the address that was asked.
 foreach (var resolver in new[] { "1.1.1.1", "8.8.8.8", "198.41.0.4" }) _ = Task.Run(() => ServeUdp(IPAddress.Parse(resolver), hosts));
 _ = Task.Run(() => ServeTcp(hosts));
+
+// The upload collector: "<endpoint>/../register" takes a device's token; the endpoint takes gzip
+// JSON events with that bearer token and appends each to collector/received.jsonl. While the file
+// collector/fail exists it answers 503.
+async Task Collect(HttpContext context)
+{
+    var request = context.Request;
+    if (File.Exists(Path.Combine(collector, "fail"))) { context.Response.StatusCode = 503; return; }
+    if (request.Path.Value!.EndsWith("/register"))
+    {
+        using var registration = await System.Text.Json.JsonDocument.ParseAsync(request.Body);
+        var token = registration.RootElement.GetProperty("token").GetString();
+        if (string.IsNullOrEmpty(token) || !registration.RootElement.TryGetProperty("deviceId", out _)) { context.Response.StatusCode = 400; return; }
+        lock (tokens) tokens.Add(token);
+        await File.AppendAllTextAsync(registrations, registration.RootElement.GetRawText() + "\n");
+        return;
+    }
+    var bearer = request.Headers.Authorization.ToString();
+    lock (tokens) if (!bearer.StartsWith("Bearer ") || !tokens.Contains(bearer[7..])) { context.Response.StatusCode = 401; return; }
+    using var body = request.Headers.ContentEncoding.ToString() == "gzip" ? new System.IO.Compression.GZipStream(request.Body, System.IO.Compression.CompressionMode.Decompress) : request.Body;
+    using var received = await System.Text.Json.JsonDocument.ParseAsync(body);
+    lock (tokens) File.AppendAllText(Path.Combine(collector, "received.jsonl"), received.RootElement.GetRawText() + "\n");
+    context.Response.StatusCode = 202;
+}
 app.Run();
 
 // DNS: A records for the field's host names, an empty answer for other types of a known name, the
