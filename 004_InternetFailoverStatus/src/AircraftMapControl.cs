@@ -261,7 +261,7 @@ internal sealed class AircraftMapControl : Control
             // the stream is disposed here.
             _tiles[key] = new Bitmap(image);
             // Completion can arrive off the UI thread, so the repaint is marshaled back.
-            if (!IsDisposed) BeginInvoke(Invalidate);
+            if (!IsDisposed) BeginInvoke((Action)Invalidate);
         }
         catch { }
         finally { _loading.TryRemove(key, out _); }
@@ -303,7 +303,7 @@ internal sealed class AircraftMapControl : Control
     {
         var rendered = _motion.TryGetValue(a.Hex, out var state)
             ? state.Position(DateTime.UtcNow)
-            : (a.Latitude, a.Longitude);
+            : (Lat: a.Latitude, Lon: a.Longitude);
         var p = ToScreen(rendered.Lat, rendered.Lon);
         // Aircraft more than 30 px off screen are skipped and get no hit box.
         if (p.X < -30 || p.Y < -30 || p.X > Width + 30 || p.Y > Height + 30)

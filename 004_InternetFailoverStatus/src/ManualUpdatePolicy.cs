@@ -7,6 +7,8 @@ using System.Text.Json;
 
 namespace InternetFailover.Status;
 
+internal sealed record UpdateOffer(Version Version, string Url, string Sha256, string Notes, bool Unsigned, long ExpectedBytes);
+
 /// <summary>
 /// Validates update metadata before anything is downloaded and rechecks the downloaded file against
 /// the accepted values.
@@ -34,7 +36,7 @@ internal static class ManualUpdatePolicy
         string download = root.GetProperty("url").GetString() ?? "";
         // The address must match exactly, including the parsed version, so a metadata file cannot
         // point the download anywhere else.
-        if (download != $"https://service.example/download/InternetHealthIQ-Setup-{latest}.exe")
+        if (download != $"https://updates.example/download/InternetHealthIQ-Setup-{latest}.exe")
         {
             throw new InvalidDataException("Unexpected update download address.");
         }
@@ -75,7 +77,7 @@ internal static class ManualUpdatePolicy
 
     internal static async Task VerifyPayloadAsync(string path, UpdateOffer offer, CancellationToken token)
     {
-        await using FileStream stream = File.OpenRead(path);
+        using FileStream stream = File.OpenRead(path);
         // The size check runs before hashing so an oversized or mismatched file is rejected
         // without being read in full.
         if (stream.Length < 1 || stream.Length > MaximumInstallerBytes ||

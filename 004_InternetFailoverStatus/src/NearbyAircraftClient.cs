@@ -29,33 +29,47 @@ internal sealed class NearbyAircraftClient : IDisposable
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(5) };
     public NearbyAircraftClient() => _http.DefaultRequestHeaders.UserAgent.ParseAdd("InternetHealthIQ/0.2.23");
 
+    /// <summary>
+    /// The device's bearer token and id, registered once with the service; Error says why not when
+    /// the identity files are missing or the registration was refused.
+    /// </summary>
+    internal static async Task<(string Bearer, string Device, string? Error)> RegisterAsync(HttpClient http, CancellationToken token)
+    {
+        string tokenPath = AppPaths.UploadToken;
+        string devicePath = AppPaths.DeviceId;
+        // Nothing is sent until both the token and device files exist.
+        if (!File.Exists(tokenPath) || !File.Exists(devicePath))
+        {
+            return ("", "", "waiting for secure registration");
+        }
+
+        string bearer = (await File.ReadAllTextAsync(tokenPath, token)).Trim();
+        string device = (await File.ReadAllTextAsync(devicePath, token)).Trim();
+        string registered = AppPaths.Registered;
+        // The marker file is written only after a successful registration, so a failed attempt
+        // is retried on the next fetch.
+        if (!File.Exists(registered))
+        {
+            using StringContent body = new(JsonSerializer.Serialize(new { device_id = device, platform = "desktop", token = bearer }), Encoding.UTF8, "application/json");
+            using HttpResponseMessage registration = await http.PostAsync("https://service.example/api/v1/register", body, token);
+            if (!registration.IsSuccessStatusCode)
+            {
+                return ("", "", $"registration HTTP {(int)registration.StatusCode}");
+            }
+
+            await File.WriteAllTextAsync(registered, DateTimeOffset.UtcNow.ToString("O"), token);
+        }
+        return (bearer, device, null);
+    }
+
     public async Task<NearbyAircraftSnapshot> FetchAsync(double lat, double lon, CancellationToken token)
     {
         try
         {
-            string tokenPath = AppPaths.UploadToken;
-            string devicePath = AppPaths.DeviceId;
-            // Nothing is sent until both the token and device files exist.
-            if (!File.Exists(tokenPath) || !File.Exists(devicePath))
+            var (bearer, device, error) = await RegisterAsync(_http, token);
+            if (error is not null)
             {
-                return NearbyAircraftSnapshot.Empty("waiting for secure registration");
-            }
-
-            string bearer = (await File.ReadAllTextAsync(tokenPath, token)).Trim();
-            string device = (await File.ReadAllTextAsync(devicePath, token)).Trim();
-            string registered = AppPaths.Registered;
-            // The marker file is written only after a successful registration, so a failed attempt
-            // is retried on the next fetch.
-            if (!File.Exists(registered))
-            {
-                using StringContent body = new(JsonSerializer.Serialize(new { device_id = device, platform = "desktop", token = bearer }), Encoding.UTF8, "application/json");
-                using HttpResponseMessage registration = await _http.PostAsync("https://service.example/api/v1/register", body, token);
-                if (!registration.IsSuccessStatusCode)
-                {
-                    return NearbyAircraftSnapshot.Empty($"registration HTTP {(int)registration.StatusCode}");
-                }
-
-                await File.WriteAllTextAsync(registered, DateTimeOffset.UtcNow.ToString("O"), token);
+                return NearbyAircraftSnapshot.Empty(error);
             }
 
             // Invariant culture keeps a dot as the decimal separator; at most six decimals,
@@ -71,7 +85,7 @@ internal sealed class NearbyAircraftClient : IDisposable
                 return NearbyAircraftSnapshot.Empty($"HTTP {(int)response.StatusCode}");
             }
 
-            await using Stream stream = await response.Content.ReadAsStreamAsync(token);
+            using Stream stream = await response.Content.ReadAsStreamAsync(token);
             using JsonDocument document = await JsonDocument.ParseAsync(stream, cancellationToken: token);
             JsonElement root = document.RootElement;
             // When the service sends no clock, local UTC seconds are used, which makes relative

@@ -32,6 +32,8 @@ internal static class Program
         }
 
         using Mutex instance = new(true, SingleInstanceMutex, out bool first);
+        // Mono keeps a named mutex inside its own process, so the running window is asked too.
+        first = first && !StatusForm.InstanceRunning();
         // A second launch in the same session exits; an interactive launch first brings up the
         // running window, while a "--tray" autostart stays silent.
         if (!first)
@@ -237,3 +239,28 @@ internal static class ReceiverInventoryState
         (receivers.ValueKind == JsonValueKind.Null ||
          receivers.ValueKind == JsonValueKind.Array && receivers.GetArrayLength() == 0);
 }
+
+/// <summary>
+/// Point-in-time health of the USB receivers and their decoders.
+/// </summary>
+internal sealed record UsbHealthSnapshot(
+    DateTimeOffset ObservedAtUtc,
+    string Assessment,
+    bool SharedHub,
+    int DecoderProcesses,
+    UsbReceiverDeviceHealth[] Devices);
+
+/// <summary>
+/// Per-receiver entry in a snapshot; DriverMissing defaults to false when not supplied.
+/// </summary>
+internal sealed record UsbReceiverDeviceHealth(
+    string ReceiverKey,
+    string Product,
+    string Manufacturer,
+    string Role,
+    bool Present,
+    string HubId,
+    int Transitions,
+    DateTimeOffset LastChangeUtc,
+    long StableSeconds,
+    bool DriverMissing = false);

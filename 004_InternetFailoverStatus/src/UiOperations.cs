@@ -19,7 +19,7 @@ internal static class UiDiagnosticLog
     private static readonly object Gate = new();
     private static readonly string Root = AppPaths.Diagnostics;
     private const long DailyCap = 5 * 1024 * 1024;
-    private static DateOnly _cleaned;
+    private static DateTime _cleaned;
 
     public static void Write(string eventName, object? detail = null)
     {
@@ -28,7 +28,7 @@ internal static class UiDiagnosticLog
             lock (Gate)
             {
                 Directory.CreateDirectory(Root);
-                var today = DateOnly.FromDateTime(DateTime.UtcNow);
+                var today = DateTime.UtcNow.Date;
                 // Retention runs at most once per UTC day, on the first write of that day.
                 if (_cleaned != today)
                 {
@@ -143,8 +143,8 @@ internal static class UpdateChecker
         try
         {
             // Read exactly one HTTP response; never follow a cross-origin redirect to a second file.
-            await using (var input = await response.Content.ReadAsStreamAsync(token))
-            await using (var output = new FileStream(manifestPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            using (var input = await response.Content.ReadAsStreamAsync(token))
+            using (var output = new FileStream(manifestPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
                 await input.CopyToAsync(output, token);
             }
@@ -186,7 +186,7 @@ internal static class UpdateChecker
         // when no length is sent or the server sends more.
         if (response.Content.Headers.ContentLength > 16 * 1024)
             throw new InvalidDataException("Update metadata too large.");
-        await using var input = await response.Content.ReadAsStreamAsync(token);
+        using var input = await response.Content.ReadAsStreamAsync(token);
         using var output = new MemoryStream();
         var buffer = new byte[4096];
         int read;
@@ -219,8 +219,8 @@ internal static class UpdateChecker
         response.EnsureSuccessStatusCode();
         if (response.Content.Headers.ContentLength > 256L * 1024 * 1024)
             throw new InvalidDataException("Update is too large.");
-        await using (var input = await response.Content.ReadAsStreamAsync(token))
-        await using (var output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+        using (var input = await response.Content.ReadAsStreamAsync(token))
+        using (var output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None))
         {
             var buffer = new byte[64 * 1024];
             long total = 0;

@@ -37,7 +37,8 @@ public sealed class ServiceRun
 
     public IReadOnlyList<(string Name, JsonElement Data)> Events()
     {
-        var path = Directory.GetFiles(Path.Combine(Data, "logs", "current"), "events-*.jsonl").Single();
+        var path = Directory.GetFiles(Path.Combine(Data, "logs", "current"), "events-*.jsonl").SingleOrDefault();
+        if (path is null) return [];
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         return new StreamReader(stream).ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries)
             .Select(line => JsonDocument.Parse(line).RootElement).Select(e => (e.GetProperty("eventName").GetString()!, e.GetProperty("data"))).ToList();
