@@ -123,7 +123,7 @@ internal sealed class TuningSummaryCollector
             var resolvedLat = lat ?? root.GetProperty("latitude").GetDouble();
             var resolvedLon = lon ?? root.GetProperty("longitude").GetDouble();
             double height = root.TryGetProperty("antennaHeightAglFeet", out var h) && h.TryGetDouble(out var parsed) ? parsed : 6;
-            var source = root.TryGetProperty("heightSource", out var s) ? s.GetString() ?? "default" : "default";
+            var source = root.TryGetProperty("antennaHeightSource", out var s) ? s.GetString() ?? "default" : "default";
             return new(resolvedLat, resolvedLon, height, source);
         }
         catch { return new(lat, lon, 6, "default"); }

@@ -72,6 +72,11 @@ app.Run(async context =>
         await Collect(context);
         return;
     }
+    if (host == "service.example" && request.Path.StartsWithSegments("/api/v1"))
+    {
+        await Comparison(context);
+        return;
+    }
     // Everything else is a file under sites/<host>/ (the modem pages, the update server's files).
     var root = Path.GetFullPath(Path.Combine(sites, host));
     var file = Path.GetFullPath(Path.Combine(root, request.Path.Value!.TrimStart('/') is "" ? "index.html" : request.Path.Value.TrimStart('/')));
@@ -87,6 +92,49 @@ _ = Task.Run(() => ServeTcp(hosts));
 // The upload collector: "<endpoint>/../register" takes a device's token; the endpoint takes gzip
 // JSON events with that bearer token and appends each to collector/received.jsonl. While the file
 // collector/fail exists it answers 503.
+// The comparison service: register (the same token registry as the collector), aircraft near a
+// point from the field's traffic (stubs/adsb/Traffic.cs), and address suggestions and their
+// coordinates from a small table near the receiver site, for a session token.
+async Task Comparison(HttpContext context)
+{
+    var request = context.Request;
+    var response = context.Response;
+    var path = request.Path.Value!;
+    if (path == "/api/v1/register" && request.Method == "POST")
+    {
+        using var registration = await System.Text.Json.JsonDocument.ParseAsync(request.Body);
+        var token = registration.RootElement.GetProperty("token").GetString();
+        if (string.IsNullOrEmpty(token) || !registration.RootElement.TryGetProperty("device_id", out _)) { response.StatusCode = 400; return; }
+        lock (tokens) tokens.Add(token);
+        await File.AppendAllTextAsync(registrations, registration.RootElement.GetRawText() + "\n");
+        return;
+    }
+    var bearer = request.Headers.Authorization.ToString();
+    lock (tokens) if (!bearer.StartsWith("Bearer ") || !tokens.Contains(bearer[7..]) || string.IsNullOrEmpty(request.Headers["X-Device-ID"])) { response.StatusCode = 401; return; }
+    var query = request.Query;
+    switch (path)
+    {
+        case "/api/v1/aircraft/nearby" when double.TryParse(query["lat"], System.Globalization.CultureInfo.InvariantCulture, out var lat) && double.TryParse(query["lon"], System.Globalization.CultureInfo.InvariantCulture, out var lon):
+            var now = DateTime.UtcNow;
+            var aircraft = Traffic.Fleet.Select(a => (Aircraft: a, Position: Traffic.Position(a, now)))
+                .Select(x => (x.Aircraft, x.Position, Distance: Traffic.DistanceNm(lat, lon, x.Position.Latitude, x.Position.Longitude)))
+                .Where(x => x.Distance <= 150)
+                .Select(x => new { hex = x.Aircraft.Hex.ToLowerInvariant(), flight = x.Aircraft.Flight, lat = Math.Round(x.Position.Latitude, 5), lon = Math.Round(x.Position.Longitude, 5), alt_baro = x.Aircraft.AltitudeFeet, track = Math.Round(x.Position.Track, 1), gs = x.Aircraft.SpeedKnots, seen = 0.5, t = x.Aircraft.Type, type_description = x.Aircraft.Description, category = x.Aircraft.Category, source = "adsb", distance_nm = Math.Round(x.Distance, 1) });
+            await response.WriteAsJsonAsync(new { now = (now - DateTime.UnixEpoch).TotalSeconds, sources = new[] { "field-network" }, ac = aircraft });
+            return;
+        case "/api/v1/location/suggest" when !string.IsNullOrEmpty(query["session"]):
+            var words = query["q"].ToString().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            await response.WriteAsJsonAsync(new { suggestions = Addresses.Where(a => words.All(w => a.Text.Contains(w, StringComparison.OrdinalIgnoreCase))).Select(a => new { id = a.Id, text = a.Text }) });
+            return;
+        case "/api/v1/location/resolve" when !string.IsNullOrEmpty(query["session"]):
+            var address = Addresses.FirstOrDefault(a => a.Id == query["id"]);
+            if (address is null) { response.StatusCode = 404; return; }
+            await response.WriteAsJsonAsync(new { lat = address.Latitude, lon = address.Longitude, address = address.Text });
+            return;
+    }
+    response.StatusCode = 400;
+}
+
 async Task Collect(HttpContext context)
 {
     var request = context.Request;
@@ -194,4 +242,17 @@ static async Task ServeTcp(Dictionary<string, IPAddress> hosts)
             }
         });
     }
+}
+
+sealed record Address(string Id, string Text, double Latitude, double Longitude);
+
+static partial class Program
+{
+    static readonly Address[] Addresses =
+    [
+        new("field-1", "100 Field Avenue, Riverside", 44.9790, -93.2620),
+        new("field-2", "250 Tower Road, Riverside", 44.9900, -93.2500),
+        new("field-3", "12 Hangar Lane, Lakeview", 44.8800, -93.2200),
+        new("field-4", "8 Antenna Court, Hillcrest", 45.0500, -93.3500),
+    ];
 }
