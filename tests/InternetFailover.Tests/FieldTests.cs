@@ -23,7 +23,8 @@ public sealed class ServiceRun
         settings["UploadTokenPath"] = Path.Combine(Data, "identity", "upload.token");
         var service = FieldFixture.ServiceCopy(settings);
         before(this);
-        var start = new ProcessStartInfo("bash") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        // Started from the feeder's folder, where the field lays the feeder's Windows-path files.
+        var start = new ProcessStartInfo("bash") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Path.Combine(FieldFixture.State, "feeder") };
         foreach (var argument in new[] { Path.Combine(FieldFixture.Root, "stubs", "field", "run"), "dotnet", Path.Combine(service, "InternetFailover.Monitor.dll") }) start.ArgumentList.Add(argument);
         using var process = Process.Start(start)!;
         process.OutputDataReceived += (_, _) => { };
@@ -133,5 +134,18 @@ public class FieldTests
         Assert.True(run.Last("clock-status").GetProperty("Synchronized").GetBoolean());
         Assert.True(run.Last("interface-counters").GetProperty("adapters").TryGetProperty("Wi-Fi", out _));
         Assert.Contains(run.Events(), e => e.Name == "transport-counters");
+    }
+
+    [Fact]
+    public void Service_receiver_health_sees_the_receivers_live()
+    {
+        var health = Run.Value.Events().First(e => e.Name == "receiver-health").Data;
+        Assert.True(health.GetProperty("ConfigurationPresent").GetBoolean() && health.GetProperty("AnyReceiverLive").GetBoolean());
+        var receivers = health.GetProperty("Receivers").EnumerateArray().ToDictionary(r => r.GetProperty("Role").GetString()!);
+        Assert.Equal(["adsb", "uat", "vdl2"], receivers.Keys);
+        Assert.Equal("fresh", receivers["adsb"].GetProperty("LiveMetric").GetProperty("State").GetString());
+        Assert.True(receivers["adsb"].GetProperty("Sbs").GetProperty("DataObserved").GetBoolean());
+        Assert.True(receivers["adsb"].GetProperty("Beast").GetProperty("DataObserved").GetBoolean());
+        Assert.Equal("fresh", receivers["vdl2"].GetProperty("LiveMetric").GetProperty("State").GetString());
     }
 }

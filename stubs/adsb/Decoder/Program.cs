@@ -2,7 +2,8 @@
 // computer" (stubs/field/up starts it inside the field). Usage: Decoder <feeder directory>
 // - The feeder's receiver inventory, written into the feeder directory under the names the
 //   Windows paths take on Linux ("C:\ProgramData\ADSBiq\receivers.json" is one file name;
-//   Path.Combine(@"C:\ProgramData\WelmeRen", "receivers.json") a folder and a file), unless there.
+//   Path.Combine(@"C:\ProgramData\WelmeRen", "receivers.json") a folder and a file), unless there;
+//   the WelmeRen copies (both forms) follow the ADSBiq one.
 // - For each ADS-B receiver, SBS text on its sbsPort and Beast frames with a signal byte on its
 //   beastPort (127.0.0.1), from the aircraft of Traffic within range of the site.
 // - Each second, the live-rate sidecars under CommonApplicationData, with the rates it serves:
@@ -31,6 +32,7 @@ if (!File.Exists(inventory))
 var welmeRen = Path.Combine(feeder, @"C:\ProgramData\WelmeRen");
 Directory.CreateDirectory(welmeRen);
 File.Copy(inventory, Path.Combine(welmeRen, "receivers.json"), true);
+File.Copy(inventory, Path.Combine(feeder, @"C:\ProgramData\WelmeRen\receivers.json"), true);
 var history = Path.Combine(feeder, @"C:\ProgramData\WelmeRen\vdl2-history.jsonl");
 var data = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
 Directory.CreateDirectory(Path.Combine(data, "ADSBiq"));
