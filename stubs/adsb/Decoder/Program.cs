@@ -114,6 +114,8 @@ static async Task Listen(int port, ConcurrentDictionary<Stream, byte> clients)
     {
         var client = await listener.AcceptTcpClientAsync();
         client.NoDelay = true;
+        // A client that stops reading is dropped instead of holding up everyone's feed.
+        client.SendTimeout = 2000;
         clients[client.GetStream()] = 0;
     }
 }
