@@ -38,7 +38,7 @@ internal sealed class StatusForm : Form
         Confirm = (text, caption) => MessageBox.Show(this, text, caption, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
         Text = "Internet Health IQ";
         Icon = SystemIcons.Information;
-        ClientSize = new(980, 760);
+        ClientSize = new(1270, 960);
         StartPosition = FormStartPosition.CenterScreen;
 
         var copy = new Button { Text = "Copy report", AutoSize = true };
@@ -96,14 +96,22 @@ internal sealed class StatusForm : Form
         catch (Exception e) when (e is TimeoutException or IOException or UnauthorizedAccessException) { return false; }
     }
 
+    /// <summary>
+    /// The next instance of the pipe is made before the answered one is closed, so a launch that
+    /// connects right after another (Program asks InstanceRunning, then ShowExistingInstance) waits
+    /// for it instead of being dropped with the closed one.
+    /// </summary>
     void ListenForLaunches()
     {
+        NamedPipeServerStream? next = null;
         while (!IsDisposed)
         {
             try
             {
-                using var pipe = new NamedPipeServerStream(PipeName, PipeDirection.In, 1);
+                using var pipe = next ?? new NamedPipeServerStream(PipeName, PipeDirection.In, 2);
+                next = null;
                 pipe.WaitForConnection();
+                next = new NamedPipeServerStream(PipeName, PipeDirection.In, 2);
                 if (pipe.ReadByte() == 1 && IsHandleCreated) BeginInvoke((Action)ShowWindow);
             }
             catch (Exception e) when (e is IOException or ObjectDisposedException or InvalidOperationException)
@@ -137,10 +145,6 @@ internal sealed class StatusForm : Form
             _report.Text = "The monitoring service is not reporting. It may be stopped or still starting; this window updates by itself when it reports again." + Environment.NewLine + Environment.NewLine + e.Message;
         }
     }
-
-    internal string ReportText => _report.Text;
-
-    internal string StateText => _state.Text;
 
     internal void CopyReport()
     {
@@ -189,8 +193,6 @@ internal sealed class StatusForm : Form
         finally { _checkUpdates.Enabled = true; }
     }
 
-    internal string UpdateText => _updateState.Text;
-
     internal async Task CheckKnowledgeAsync()
     {
         _checkKnowledge.Enabled = false;
@@ -203,8 +205,6 @@ internal sealed class StatusForm : Form
         }
         finally { _checkKnowledge.Enabled = true; }
     }
-
-    internal string KnowledgeText => _knowledgeState.Text;
 
     static string Describe(DefinitionUpdateStatus status) =>
         $"Hardware knowledge: {status.State}, version {status.Version}; last checked {(status.LastCheckedUtc is { } at ? at.LocalDateTime.ToString("g") : "never")}.{Environment.NewLine}{status.Message}";

@@ -55,7 +55,7 @@ public class AdsbTabTests
         Assert.True(condition());
     }
 
-    [Fact]
+    [FieldFact]
     public void Tab_lists_the_receivers_with_band_rates_and_live_reception() => Ui.Run(() => WithTab(async tab =>
     {
         var receivers = Field<ComboBox>(tab, "_receiverSelect");
@@ -67,7 +67,7 @@ public class AdsbTabTests
         Assert.True(int.Parse(Metric(tab, "_aircraft")) >= 1);
     }));
 
-    [Fact]
+    [FieldFact]
     public void Map_shows_aircraft_around_a_receiver_set_by_coordinates_or_by_address() => Ui.Run(() => WithTab(async tab =>
     {
         var state = Field<Label>(tab, "_locationState");
@@ -89,7 +89,7 @@ public class AdsbTabTests
         Assert.Equal(("250 Tower Road, Riverside", 44.99, -93.25), (saved.RootElement.GetProperty("address").GetString(), saved.RootElement.GetProperty("latitude").GetDouble(), saved.RootElement.GetProperty("longitude").GetDouble()));
     }));
 
-    [Fact]
+    [FieldFact]
     public void History_chart_fills_and_the_comparison_line_counts_matched_aircraft() => Ui.Run(() => WithTab(async tab =>
     {
         await SetCoordinates(tab, "44.9778", "-93.265");
@@ -102,7 +102,7 @@ public class AdsbTabTests
         Assert.EndsWith("%", Metric(tab, "_score"));
     }));
 
-    [Fact]
+    [FieldFact]
     public void Vdl2_and_uat_receivers_have_their_own_views() => Ui.Run(() => WithTab(async tab =>
     {
         var receivers = Field<ComboBox>(tab, "_receiverSelect");
@@ -119,7 +119,7 @@ public class AdsbTabTests
         Assert.Equal("—", Metric(tab, "_rate"));
     }));
 
-    [Fact]
+    [FieldFact]
     public void Tuning_summary_is_written_when_five_minutes_of_samples_are_in() => Ui.Run(() => WithTab(async tab =>
     {
         await SetCoordinates(tab, "44.9778", "-93.265");

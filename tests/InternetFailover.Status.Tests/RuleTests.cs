@@ -6,6 +6,7 @@ using Xunit;
 
 namespace InternetFailover.Status.Tests;
 
+[Collection("window")]
 public class RuleTests
 {
     static string Report(string json)

@@ -25,6 +25,8 @@ public sealed class FieldFixture : IDisposable
     public void Dispose()
     {
         Shell("bash", Path.Combine(Root, "stubs", "field", "primary"), "up");
+        // A test that took the backup link down leaves it connected again, at its metric.
+        Run("netsh.exe", "wlan", "connect", "name=field", "interface=Wi-Fi");
         if (_started) Shell("bash", Path.Combine(Root, "stubs", "field", "down"));
     }
 

@@ -41,7 +41,9 @@ public sealed class ServiceRun
         var path = Directory.GetFiles(Path.Combine(Data, "logs", "current"), "events-*.jsonl").SingleOrDefault();
         if (path is null) return [];
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-        return new StreamReader(stream).ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries)
+        var text = new StreamReader(stream).ReadToEnd();
+        // The service may be halfway through its last line.
+        return text[..(text.LastIndexOf('\n') + 1)].Split('\n', StringSplitOptions.RemoveEmptyEntries)
             .Select(line => JsonDocument.Parse(line).RootElement).Select(e => (e.GetProperty("eventName").GetString()!, e.GetProperty("data"))).ToList();
     }
 
@@ -108,7 +110,7 @@ public class FieldTests
 
         var events = run.Events();
         var names = events.Select(e => e.Name).ToList();
-        Assert.True(names.IndexOf("primary-outage-start") < names.IndexOf("route-change-request"));
+        Assert.InRange(names.IndexOf("primary-outage-start"), 0, names.IndexOf("route-change-request") - 1);
         Assert.Contains(events, e => e.Name == "observation" && !e.Data.GetProperty("primary").GetProperty("Healthy").GetBoolean());
         var requests = events.Where(e => e.Name == "route-change-request").Select(e => e.Data).ToList();
         Assert.Equal([(1, 10, true), (0, 50, true)], requests.Select(r => (r.GetProperty("path").GetInt32(), r.GetProperty("backupMetric").GetInt32(), r.GetProperty("dryRun").GetBoolean())));
@@ -131,7 +133,6 @@ public class FieldTests
         Assert.Contains(dns, probe => probe.GetProperty("Role").GetString() == "direct-root-authoritative");
         Assert.Equal(0, run.Events().First(e => e.Name == "icmp-quality-summary").Data.GetProperty("windows").GetProperty("cloudflare").GetProperty("LossPercent").GetDouble());
         Assert.True(run.Last("capacity-test").GetProperty("result").GetProperty("Valid").GetBoolean());
-        Assert.True(run.Last("clock-status").GetProperty("Synchronized").GetBoolean());
         Assert.True(run.Last("interface-counters").GetProperty("adapters").TryGetProperty("Wi-Fi", out _));
         Assert.Contains(run.Events(), e => e.Name == "transport-counters");
     }

@@ -9,7 +9,10 @@ namespace InternetFailover.Tests;
 public class LogStoreTests
 {
     static readonly DateTimeOffset Now = DateTimeOffset.Now;
-    static readonly DateTimeOffset LastMonth = new DateTimeOffset(Now.Year, Now.Month, 1, 12, 0, 0, Now.Offset).AddMonths(-1);
+    // The store is maintained as of noon on the 1st, so last month's archive is inside the 30 days'
+    // retention on any day; last month's events fall on its last day, inside the report's window.
+    static readonly DateTimeOffset ThisMonth = new(Now.Year, Now.Month, 1, 12, 0, 0, Now.Offset);
+    static readonly DateTimeOffset LastMonth = ThisMonth.AddDays(-1);
 
     static string Current(string data, DateTimeOffset month) => Path.Combine(data, "logs", "current", $"events-{month:yyyy-MM}.jsonl");
     static string Archive(string data, DateTimeOffset month) => Path.Combine(data, "logs", "archive", $"events-{month:yyyy-MM}.parquet");
@@ -35,7 +38,7 @@ public class LogStoreTests
         using (var writer = new StreamWriter(gzip)) writer.WriteLine("\uFEFF" + chain.Create("shutdown", new { }, LastMonth.AddDays(2), 0));
         var active = Write(chain, store.ActivePath(Now), ("startup", Now));
 
-        store.Maintain(Now);
+        store.Maintain(ThisMonth);
 
         Assert.False(File.Exists(Current(data, LastMonth)));
         Assert.Empty(Directory.GetFiles(Path.Combine(data, "logs", "current"), "failover-*"));
@@ -56,7 +59,7 @@ public class LogStoreTests
         var store = new MonthlyLogStore(data, 256, 30);
         var chain = new EvidenceChain();
         Write(chain, Current(data, LastMonth), ("primary-outage-start", LastMonth), ("primary-outage-end", LastMonth.AddSeconds(90)));
-        store.Maintain(Now);
+        store.Maintain(ThisMonth);
         Write(chain, store.ActivePath(Now), ("primary-outage-start", Now.AddMinutes(-10)), ("observation", Now.AddMinutes(-9)), ("primary-outage-end", Now.AddMinutes(-10).AddSeconds(30)), ("primary-outage-start", Now.AddMinutes(-1)));
 
         var (exitCode, output, _) = Programs.Run("InternetFailover.OutageReport", "60", data);
@@ -79,12 +82,12 @@ public class LogStoreTests
         File.WriteAllBytes(recent, new byte[300_000]);
         File.WriteAllBytes(store.ActivePath(Now), new byte[600_000]);
 
-        store.Maintain(Now);
+        store.Maintain(ThisMonth);
         Assert.False(File.Exists(expired));
         Assert.True(File.Exists(recent));
 
         File.WriteAllBytes(store.ActivePath(Now), new byte[800_000]);
-        store.Maintain(Now);
+        store.Maintain(ThisMonth);
         Assert.False(File.Exists(recent));
         Assert.True(File.Exists(store.ActivePath(Now)));
     }

@@ -93,10 +93,13 @@ public class PolicyTests
     }
 
     [Fact]
-    public void Discovery_jitter_is_stable_and_bounded()
+    public void Discovery_jitter_is_stable_across_runs_bounded_and_spread()
     {
-        Assert.Equal(DiscoverySchedule.StableJitterSeconds("site", 600), DiscoverySchedule.StableJitterSeconds("site", 600));
-        Assert.InRange(DiscoverySchedule.InitialDelaySeconds("site", 600), 0, 30);
+        // The first four bytes of SHA-256("site"), little-endian, modulo 601: the same on every run and machine.
+        Assert.Equal(142, DiscoverySchedule.StableJitterSeconds("site", 600));
+        var delays = Enumerable.Range(0, 200).Select(i => DiscoverySchedule.InitialDelaySeconds("site" + i, 600)).ToList();
+        Assert.All(delays, delay => Assert.InRange(delay, 0, 30));
+        Assert.True(delays.Distinct().Count() > 20);
         Assert.Equal(0, DiscoverySchedule.StableJitterSeconds("site", 0));
     }
 }

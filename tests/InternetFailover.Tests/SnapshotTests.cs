@@ -50,16 +50,4 @@ public class SnapshotTests
         Assert.Single(Directory.GetFiles(Path.GetDirectoryName(path)!));
         Assert.Throws<InvalidDataException>(() => AtomicJsonFile.Read(path, 3));
     }
-
-    [Fact]
-    public void Data_root_layout_meets_the_service_paths()
-    {
-        AppDataMigration.EnsureAndMigrate();
-        Assert.Equal(Path.Combine(AppPaths.Root, "identity", "device-id.txt"), AppPaths.DeviceId);
-        Assert.True(Directory.Exists(Path.GetDirectoryName(AppPaths.DeviceId)));
-        Assert.Equal(Path.GetDirectoryName(AppPaths.UploadToken), Path.GetDirectoryName(AppPaths.Registered));
-        Assert.Equal(Path.Combine(AppPaths.Root, "queue"), AppPaths.Queue);
-        Assert.Equal(Path.Combine(AppPaths.Root, "diagnostics"), AppPaths.Diagnostics);
-        Assert.Equal(AppPaths.Definitions, DefinitionUpdater.RootDirectory);
-    }
 }

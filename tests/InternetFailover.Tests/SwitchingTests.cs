@@ -28,8 +28,8 @@ public class SwitchingTests
         Directory.CreateDirectory(Definitions);
         var manifest = Encoding.UTF8.GetBytes("""{"schemaVersion":1,"version":99,"expiresUtc":"2099-01-01T00:00:00Z","packages":[]}""");
         File.WriteAllBytes(Path.Combine(Definitions, "manifest.json"), manifest);
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        File.WriteAllText(Path.Combine(Definitions, "manifest.json.sig"), Convert.ToBase64String(key.SignData(manifest, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence)));
+        // A signature of bytes that no key made.
+        File.WriteAllText(Path.Combine(Definitions, "manifest.json.sig"), Convert.ToBase64String(RandomNumberGenerator.GetBytes(72)));
         var queue = Directory.CreateDirectory(Path.Combine(run.Data, "queue", "diagnostics-pending")).FullName;
         File.WriteAllText(Path.Combine(queue, "20261213T000000000-report.json"), JsonSerializer.Serialize(new { timestampUtc = DateTimeOffset.UtcNow, @event = "update-check-failed", component = "updates", exception = "HttpRequestException", message = "refused", stack = "", version = "0.2.23" }));
         var failure = JsonSerializer.Serialize(new { timestampUtc = DateTimeOffset.UtcNow, eventName = "report-copy-failed", detail = new { message = @"mail user@example.com from 10.1.2.3 about C:\Users\me\report.txt" } });
@@ -98,7 +98,7 @@ public class SwitchingTests
     [Fact]
     public void Definitions_checks_refuse_a_badly_signed_and_an_unsigned_manifest()
     {
-        Assert.NotNull(Run.Value);
+        Assert.Equal(0, Run.Value.ExitCode);
         Assert.Equal(("error", "Definition signature verification failed."), (Automatic!.State, Automatic.Message));
         Assert.Equal("error", Requested!.State);
         Assert.Contains("404", Requested.Message);

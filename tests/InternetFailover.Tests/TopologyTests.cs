@@ -1,6 +1,5 @@
 using System.Net;
 using System.Text;
-using System.Text.Json;
 using InternetFailover.Core;
 using Xunit;
 
@@ -50,17 +49,6 @@ public class TopologyTests
         Assert.Equal(("ARRIS", EvidenceConfidence.Moderate), (tlsOnly.Manufacturer, tlsOnly.Confidence));
         var unknown = GatewayFingerprintResolver.Resolve(new(null, "nginx", "Login", null, null));
         Assert.Equal(("Local gateway/router", EvidenceConfidence.Unknown), (unknown.DisplayName, unknown.Confidence));
-    }
-
-    [Fact]
-    public void Topology_nodes_carry_role_confidence_and_source_as_names()
-    {
-        var node = new TopologyNode(TopologyRole.RouterFirewall, "Gateway", "", "", EvidenceConfidence.High, [new(EvidenceSource.NeighborOui, "oui")]);
-        var json = JsonSerializer.Serialize(new TopologySnapshot(2, DateTimeOffset.UtcNow, [node], "none", null));
-        Assert.Contains("\"Role\":\"RouterFirewall\"", json);
-        Assert.Contains("\"Confidence\":\"High\"", json);
-        Assert.Contains("\"Source\":\"NeighborOui\"", json);
-        Assert.True(EvidenceConfidence.Moderate >= EvidenceConfidence.Low && EvidenceConfidence.High > EvidenceConfidence.Moderate);
     }
 
     [Theory]

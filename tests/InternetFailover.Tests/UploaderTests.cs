@@ -1,4 +1,6 @@
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using InternetFailover.Monitor;
 using Xunit;
 
@@ -37,20 +39,27 @@ public class UploaderTests
     [Fact]
     public async Task Failed_upload_backs_off_and_keeps_the_queue()
     {
-        using var listener = new HttpListener();
-        var port = new Random().Next(20000, 60000);
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        // A plain HTTP/1.1 endpoint on a port the system picks: reads each request whole and answers
+        // with the current status, registration always with 200.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         var status = 503;
         var requests = new List<string>();
         _ = Task.Run(async () =>
         {
-            while (listener.IsListening)
+            while (true)
             {
-                var context = await listener.GetContextAsync();
-                lock (requests) requests.Add(context.Request.Url!.AbsolutePath + " " + context.Request.Headers["Authorization"]);
-                context.Response.StatusCode = context.Request.Url!.AbsolutePath.EndsWith("register") ? 200 : status;
-                context.Response.Close();
+                using var client = await listener.AcceptTcpClientAsync();
+                var stream = client.GetStream();
+                var head = new List<byte>();
+                while (!Encoding.ASCII.GetString([.. head]).EndsWith("\r\n\r\n")) head.Add((byte)stream.ReadByte());
+                var lines = Encoding.ASCII.GetString([.. head]).Split("\r\n");
+                string Header(string name) => lines.FirstOrDefault(l => l.StartsWith(name + ": ", StringComparison.OrdinalIgnoreCase))?[(name.Length + 2)..] ?? "";
+                await stream.ReadExactlyAsync(new byte[int.Parse(Header("Content-Length"))]);
+                var path = lines[0].Split(' ')[1];
+                lock (requests) requests.Add(path + " " + Header("Authorization"));
+                await stream.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 {(path.EndsWith("register") ? 200 : status)} X\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"));
             }
         });
         var config = Config($"http://127.0.0.1:{port}/v1/events");
@@ -71,5 +80,6 @@ public class UploaderTests
         await uploader.PumpAsync(CancellationToken.None);
         Assert.Empty(Pending(config));
         Assert.Equal(4, requests.Count);
+        listener.Stop();
     }
 }
