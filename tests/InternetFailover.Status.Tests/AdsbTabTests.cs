@@ -32,14 +32,21 @@ public class AdsbTabTests
         await test(All(form).OfType<SignalTunerControl>().Single());
     }
 
-    /// <summary>The device id and upload token the service makes under the data root.</summary>
-    internal static Task WithIdentity()
+    /// <summary>
+    /// The device id and upload token the service makes under the data root, made anew once a test
+    /// run and not yet registered, so no registration an earlier run left (with a field since
+    /// cleared) is relied on.
+    /// </summary>
+    static readonly Lazy<bool> Identity = new(() =>
     {
         Directory.CreateDirectory(AppPaths.Identity);
-        if (!File.Exists(AppPaths.DeviceId)) File.WriteAllText(AppPaths.DeviceId, Guid.NewGuid().ToString("N"));
-        if (!File.Exists(AppPaths.UploadToken)) File.WriteAllText(AppPaths.UploadToken, Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N"));
-        return Task.CompletedTask;
-    }
+        File.WriteAllText(AppPaths.DeviceId, Guid.NewGuid().ToString("N"));
+        File.WriteAllText(AppPaths.UploadToken, Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N"));
+        File.Delete(AppPaths.Registered);
+        return true;
+    });
+
+    internal static Task WithIdentity() => Task.FromResult(Identity.Value);
 
     static async Task SetCoordinates(SignalTunerControl tab, string latitude, string longitude)
     {
