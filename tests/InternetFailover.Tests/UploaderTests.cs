@@ -41,7 +41,7 @@ public class UploaderTests
     {
         // A plain HTTP/1.1 endpoint on a port the system picks: reads each request whole and answers
         // with the current status, registration always with 200.
-        var listener = new TcpListener(IPAddress.Loopback, 0);
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         var status = 503;
@@ -80,6 +80,5 @@ public class UploaderTests
         await uploader.PumpAsync(CancellationToken.None);
         Assert.Empty(Pending(config));
         Assert.Equal(4, requests.Count);
-        listener.Stop();
     }
 }
