@@ -81,13 +81,23 @@ internal sealed class SummaryUploader : IDisposable
         if (bearer.Length < 32) return;
         var registered = Path.Combine(Path.GetDirectoryName(_config.UploadTokenPath)!, "registered.ok");
         // Registration is tried on each pump until it succeeds. Only then does the marker file get
-        // written, and without it no events are uploaded.
+        // written, and without it no events are uploaded. A refused registration is tried again on
+        // the next pump; one that fails on the network or times out waits out the backoff first.
         if (!File.Exists(registered))
         {
             var registration = new Uri(new Uri(_config.UploadEndpoint), "register");
             using var content = new StringContent(System.Text.Json.JsonSerializer.Serialize(new { deviceId=_deviceId, siteId=_config.SiteId, token=bearer }), System.Text.Encoding.UTF8, "application/json");
-            using var result = await _http.PostAsync(registration, content, token);
-            if (!result.IsSuccessStatusCode) return;
+            try
+            {
+                using var result = await _http.PostAsync(registration, content, token);
+                if (!result.IsSuccessStatusCode) return;
+            }
+            catch (OperationCanceledException) when (token.IsCancellationRequested) { throw; }
+            catch
+            {
+                BackOff();
+                return;
+            }
             await File.WriteAllTextAsync(registered, DateTimeOffset.UtcNow.ToString("O"), token);
         }
         // Oldest first: the timestamp prefix in each file name makes ordinal order match
@@ -120,14 +130,19 @@ internal sealed class SummaryUploader : IDisposable
             catch (OperationCanceledException) when (token.IsCancellationRequested) { throw; }
             catch
             {
-                // The count stops at 8, so the delay runs 2, 4, 8 up to 256 seconds; the
-                // 300-second ceiling is never reached. One failure ends the pass and leaves later
-                // files queued.
-                _failureCount = Math.Min(_failureCount + 1, 8);
-                _nextAttempt = DateTimeOffset.UtcNow.AddSeconds(Math.Min(300, Math.Pow(2, _failureCount)));
+                // One failure ends the pass and leaves later files queued.
+                BackOff();
                 return;
             }
         }
+    }
+
+    private void BackOff()
+    {
+        // The count stops at 8, so the delay runs 2, 4, 8 up to 256 seconds; the 300-second
+        // ceiling is never reached.
+        _failureCount = Math.Min(_failureCount + 1, 8);
+        _nextAttempt = DateTimeOffset.UtcNow.AddSeconds(Math.Min(300, Math.Pow(2, _failureCount)));
     }
 
     private void EnforceQueueCap()

@@ -36,16 +36,12 @@ public class UploaderTests
         Assert.Empty(Pending(none));
     }
 
-    [Fact]
-    public async Task Failed_upload_backs_off_and_keeps_the_queue()
+    // A plain HTTP/1.1 endpoint on the listener's port: reads each request whole, notes its path and
+    // Authorization header and answers registration with 200, anything else with status().
+    static List<string> Serve(TcpListener listener, Func<int> status)
     {
-        // A plain HTTP/1.1 endpoint on a port the system picks: reads each request whole and answers
-        // with the current status, registration always with 200.
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        var status = 503;
         var requests = new List<string>();
+        listener.Start();
         _ = Task.Run(async () =>
         {
             while (true)
@@ -59,9 +55,19 @@ public class UploaderTests
                 await stream.ReadExactlyAsync(new byte[int.Parse(Header("Content-Length"))]);
                 var path = lines[0].Split(' ')[1];
                 lock (requests) requests.Add(path + " " + Header("Authorization"));
-                await stream.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 {(path.EndsWith("register") ? 200 : status)} X\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"));
+                await stream.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 {(path.EndsWith("register") ? 200 : status())} X\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"));
             }
         });
+        return requests;
+    }
+
+    [Fact]
+    public async Task Failed_upload_backs_off_and_keeps_the_queue()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        var status = 503;
+        var requests = Serve(listener, () => status);
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         var config = Config($"http://127.0.0.1:{port}/v1/events");
         using var uploader = new SummaryUploader(config);
         uploader.Enqueue("startup", new { }, DateTimeOffset.UtcNow);
@@ -80,5 +86,31 @@ public class UploaderTests
         await uploader.PumpAsync(CancellationToken.None);
         Assert.Empty(Pending(config));
         Assert.Equal(4, requests.Count);
+    }
+
+    [Fact]
+    public async Task Registration_that_fails_on_the_network_backs_off_and_is_tried_again()
+    {
+        // A port nothing listens on refuses the connection.
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        var config = Config($"http://127.0.0.1:{port}/v1/events");
+        var registered = Path.Combine(config.DataDirectory, "identity", "registered.ok");
+        using var uploader = new SummaryUploader(config);
+        uploader.Enqueue("startup", new { }, DateTimeOffset.UtcNow);
+
+        await uploader.PumpAsync(CancellationToken.None);
+        Assert.False(File.Exists(registered));
+
+        using var listener = new TcpListener(IPAddress.Loopback, port);
+        var requests = Serve(listener, () => 202);
+        await uploader.PumpAsync(CancellationToken.None);
+        Assert.Empty(requests);
+        await Task.Delay(2100);
+        await uploader.PumpAsync(CancellationToken.None);
+        Assert.True(File.Exists(registered));
+        Assert.Empty(Pending(config));
     }
 }

@@ -2,7 +2,8 @@
 // namespace (stubs/field/up), where every fixed address the code names sits on the loopback.
 // HTTPS on 443 and HTTP on 80 answer by host name (probe targets, capacity test, ipinfo, ipify,
 // the upload collector, and files under sites/<host>/); DNS answers on UDP and TCP port 53.
-// Usage: FieldServer <state directory>   (the directory holds field.crt/field.key and sites/)
+// Usage: FieldServer <state directory> [registry directory]   (the state directory holds
+// field.crt/field.key and sites/)
 using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
@@ -27,7 +28,11 @@ var app = builder.Build();
 var sites = Path.Combine(state, "sites");
 var collector = Path.Combine(state, "collector");
 Directory.CreateDirectory(collector);
-var registrations = Path.Combine(collector, "registrations.jsonl");
+// The token registry is kept where a real collector would keep it, across set-ups (stubs/field/up
+// names a folder that clearing /run leaves alone); without that folder, in the state folder.
+var registry = args.Length > 1 ? args[1] : collector;
+Directory.CreateDirectory(registry);
+var registrations = Path.Combine(registry, "registrations.jsonl");
 var tokens = File.Exists(registrations)
     ? File.ReadLines(registrations).Select(line => System.Text.Json.JsonDocument.Parse(line).RootElement.GetProperty("token").GetString()!).ToHashSet()
     : [];
