@@ -2,8 +2,8 @@
 // namespace (stubs/field/up), where every fixed address the code names sits on the loopback.
 // HTTPS on 443 and HTTP on 80 answer by host name (probe targets, capacity test, ipinfo, ipify,
 // the upload collector, and files under sites/<host>/); DNS answers on UDP and TCP port 53.
-// Usage: FieldServer <state directory> [registry directory]   (the state directory holds
-// field.crt/field.key and sites/)
+// Usage: FieldServer <state directory> <registry directory>   (the state directory holds
+// field.crt/field.key and sites/; the registry directory the devices' registered tokens)
 using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
@@ -29,10 +29,9 @@ var sites = Path.Combine(state, "sites");
 var collector = Path.Combine(state, "collector");
 Directory.CreateDirectory(collector);
 // The token registry is kept where a real collector would keep it, across set-ups (stubs/field/up
-// names a folder that clearing /run leaves alone); without that folder, in the state folder.
-var registry = args.Length > 1 ? args[1] : collector;
-Directory.CreateDirectory(registry);
-var registrations = Path.Combine(registry, "registrations.jsonl");
+// names a folder that clearing /run leaves alone).
+Directory.CreateDirectory(args[1]);
+var registrations = Path.Combine(args[1], "registrations.jsonl");
 var tokens = File.Exists(registrations)
     ? File.ReadLines(registrations).Select(line => System.Text.Json.JsonDocument.Parse(line).RootElement.GetProperty("token").GetString()!).ToHashSet()
     : [];
@@ -94,9 +93,17 @@ app.Run(async context =>
 foreach (var resolver in new[] { "1.1.1.1", "8.8.8.8", "198.41.0.4" }) _ = Task.Run(() => ServeUdp(IPAddress.Parse(resolver), hosts));
 _ = Task.Run(() => ServeTcp(hosts));
 
-// The upload collector: "<endpoint>/../register" takes a device's token; the endpoint takes gzip
-// JSON events with that bearer token and appends each to collector/received.jsonl. While the file
-// collector/fail exists it answers 503.
+// A device's registration, into the token registry the collector and the comparison service share;
+// one without a token or the device id (under the service's own name for it) gets 400.
+async Task Register(HttpContext context, string deviceProperty)
+{
+    using var registration = await System.Text.Json.JsonDocument.ParseAsync(context.Request.Body);
+    var token = registration.RootElement.GetProperty("token").GetString();
+    if (string.IsNullOrEmpty(token) || !registration.RootElement.TryGetProperty(deviceProperty, out _)) { context.Response.StatusCode = 400; return; }
+    lock (tokens) tokens.Add(token);
+    await File.AppendAllTextAsync(registrations, registration.RootElement.GetRawText() + "\n");
+}
+
 // The comparison service: register (the same token registry as the collector), aircraft near a
 // point from the field's traffic (stubs/adsb/Traffic.cs), and address suggestions and their
 // coordinates from a small table near the receiver site, for a session token.
@@ -107,11 +114,7 @@ async Task Comparison(HttpContext context)
     var path = request.Path.Value!;
     if (path == "/api/v1/register" && request.Method == "POST")
     {
-        using var registration = await System.Text.Json.JsonDocument.ParseAsync(request.Body);
-        var token = registration.RootElement.GetProperty("token").GetString();
-        if (string.IsNullOrEmpty(token) || !registration.RootElement.TryGetProperty("device_id", out _)) { response.StatusCode = 400; return; }
-        lock (tokens) tokens.Add(token);
-        await File.AppendAllTextAsync(registrations, registration.RootElement.GetRawText() + "\n");
+        await Register(context, "device_id");
         return;
     }
     var bearer = request.Headers.Authorization.ToString();
@@ -140,17 +143,16 @@ async Task Comparison(HttpContext context)
     response.StatusCode = 400;
 }
 
+// The upload collector: "<endpoint>/../register" takes a device's token; the endpoint takes gzip
+// JSON events with that bearer token and appends each to collector/received.jsonl. While the file
+// collector/fail exists it answers 503.
 async Task Collect(HttpContext context)
 {
     var request = context.Request;
     if (File.Exists(Path.Combine(collector, "fail"))) { context.Response.StatusCode = 503; return; }
     if (request.Path.Value!.EndsWith("/register"))
     {
-        using var registration = await System.Text.Json.JsonDocument.ParseAsync(request.Body);
-        var token = registration.RootElement.GetProperty("token").GetString();
-        if (string.IsNullOrEmpty(token) || !registration.RootElement.TryGetProperty("deviceId", out _)) { context.Response.StatusCode = 400; return; }
-        lock (tokens) tokens.Add(token);
-        await File.AppendAllTextAsync(registrations, registration.RootElement.GetRawText() + "\n");
+        await Register(context, "deviceId");
         return;
     }
     var bearer = request.Headers.Authorization.ToString();
