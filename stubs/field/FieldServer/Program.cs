@@ -35,6 +35,11 @@ var registrations = Path.Combine(args[1], "registrations.jsonl");
 var tokens = File.Exists(registrations)
     ? File.ReadLines(registrations).Select(line => System.Text.Json.JsonDocument.Parse(line).RootElement.GetProperty("token").GetString()!).ToHashSet()
     : [];
+// The ids of the events the collector already holds, read back from received.jsonl.
+var receivedEvents = Path.Combine(collector, "received.jsonl");
+var eventIds = File.Exists(receivedEvents)
+    ? File.ReadLines(receivedEvents).Select(line => System.Text.Json.JsonDocument.Parse(line).RootElement.GetProperty("eventId").GetString()!).ToHashSet()
+    : [];
 
 app.Run(async context =>
 {
@@ -144,8 +149,9 @@ async Task Comparison(HttpContext context)
 }
 
 // The upload collector: "<endpoint>/../register" takes a device's token; the endpoint takes gzip
-// JSON events with that bearer token and appends each to collector/received.jsonl. While the file
-// collector/fail exists it answers 503.
+// JSON events with that bearer token and appends each to collector/received.jsonl; an event whose
+// eventId it already holds (a file sent again after its answer was lost) gets 409 and is not
+// appended again. While the file collector/fail exists it answers 503.
 async Task Collect(HttpContext context)
 {
     var request = context.Request;
@@ -159,7 +165,11 @@ async Task Collect(HttpContext context)
     lock (tokens) if (!bearer.StartsWith("Bearer ") || !tokens.Contains(bearer[7..])) { context.Response.StatusCode = 401; return; }
     using var body = request.Headers.ContentEncoding.ToString() == "gzip" ? new System.IO.Compression.GZipStream(request.Body, System.IO.Compression.CompressionMode.Decompress) : request.Body;
     using var received = await System.Text.Json.JsonDocument.ParseAsync(body);
-    lock (tokens) File.AppendAllText(Path.Combine(collector, "received.jsonl"), received.RootElement.GetRawText() + "\n");
+    lock (tokens)
+    {
+        if (!eventIds.Add(received.RootElement.GetProperty("eventId").GetString()!)) { context.Response.StatusCode = 409; return; }
+        File.AppendAllText(receivedEvents, received.RootElement.GetRawText() + "\n");
+    }
     context.Response.StatusCode = 202;
 }
 app.Run();
