@@ -51,12 +51,16 @@ public class MonitorTests
         listener.Start();
         var served = Task.Run(async () =>
         {
-            using var client = await listener.AcceptTcpClientAsync();
-            var stream = client.GetStream();
-            var buffer = new byte[4096];
-            await stream.ReadAsync(buffer);
+            // One that never answers leaves the connection unaccepted: the probe may give up before
+            // it is made, or reset it before it is read.
             if (status is null) await Task.Delay(3000);
-            else await stream.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 {status}\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"));
+            else
+            {
+                using var client = await listener.AcceptTcpClientAsync();
+                var stream = client.GetStream();
+                await stream.ReadAsync(new byte[4096]);
+                await stream.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 {status}\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"));
+            }
             listener.Stop();
         });
         return (new Uri($"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/generate_204"), served);
