@@ -32,14 +32,10 @@ Directory.CreateDirectory(collector);
 // names a folder that clearing /run leaves alone).
 Directory.CreateDirectory(args[1]);
 var registrations = Path.Combine(args[1], "registrations.jsonl");
-var tokens = File.Exists(registrations)
-    ? File.ReadLines(registrations).Select(line => System.Text.Json.JsonDocument.Parse(line).RootElement.GetProperty("token").GetString()!).ToHashSet()
-    : [];
+var tokens = Values(registrations, "token");
 // The ids of the events the collector already holds, read back from received.jsonl.
 var receivedEvents = Path.Combine(collector, "received.jsonl");
-var eventIds = File.Exists(receivedEvents)
-    ? File.ReadLines(receivedEvents).Select(line => System.Text.Json.JsonDocument.Parse(line).RootElement.GetProperty("eventId").GetString()!).ToHashSet()
-    : [];
+var eventIds = Values(receivedEvents, "eventId");
 
 app.Run(async context =>
 {
@@ -97,6 +93,11 @@ app.Run(async context =>
 // One UDP socket per resolver address, so each answer leaves from the address that was asked.
 foreach (var resolver in new[] { "1.1.1.1", "8.8.8.8", "198.41.0.4" }) _ = Task.Run(() => ServeUdp(IPAddress.Parse(resolver), hosts));
 _ = Task.Run(() => ServeTcp(hosts));
+
+// One string property of each line of a JSON-lines file; none while the file does not exist.
+static HashSet<string> Values(string file, string property) => File.Exists(file)
+    ? File.ReadLines(file).Select(line => System.Text.Json.JsonDocument.Parse(line).RootElement.GetProperty(property).GetString()!).ToHashSet()
+    : [];
 
 // A device's registration, into the token registry the collector and the comparison service share;
 // one without a token or the device id (under the service's own name for it) gets 400.
