@@ -13,9 +13,9 @@ static class EvidenceManifest
         // keep appending while it is hashed.
         using var stream = new FileStream(logPath, FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite, 65536, FileOptions.SequentialScan);
         string hash = Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();
-        // The length is read after hashing, so bytes appended during the hash can make it differ
-        // from what the hash covered.
-        long bytes = stream.Length;
+        // The position after hashing is the count of bytes the hash covered, even when the logger
+        // appended more meanwhile.
+        long bytes = stream.Position;
         string? last = LastEventHash(logPath);
         // One manifest per month: each write replaces that month's file, so only the latest
         // summary for the month is kept.
@@ -42,7 +42,9 @@ static class EvidenceManifest
     private static string? LastEventHash(string path)
     {
         string? last = null;
-        foreach (var line in File.ReadLines(path))
+        // ReadWrite sharing again, so this read does not clash with the logger's open handle.
+        using var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+        for (string? line; (line = reader.ReadLine()) is not null;)
         {
             if (!string.IsNullOrWhiteSpace(line))
             {
@@ -55,9 +57,12 @@ static class EvidenceManifest
             return null;
         }
 
-        // The last non-blank line must be valid JSON; a partly written final line makes Parse
-        // throw.
-        using var doc = JsonDocument.Parse(last);
-        return doc.RootElement.TryGetProperty("hash", out var hash) ? hash.GetString() : null;
+        // A partly written final line is not valid JSON and gives no last hash.
+        try
+        {
+            using var doc = JsonDocument.Parse(last);
+            return doc.RootElement.TryGetProperty("hash", out var hash) ? hash.GetString() : null;
+        }
+        catch (JsonException) { return null; }
     }
 }

@@ -506,6 +506,9 @@ public sealed class FailoverWorker(IHostApplicationLifetime lifetime) : Backgrou
 
     public override async Task StopAsync(CancellationToken cancellationToken)
     {
+        // The monitor loop is cancelled and awaited first, so it no longer uses what is disposed
+        // below nor reapplies metrics after they are restored.
+        await base.StopAsync(cancellationToken);
         _windowsEvents?.Dispose();
         _uploader?.Dispose();
         // Any running topology discovery is awaited so it finishes before metrics are restored and
@@ -518,7 +521,6 @@ public sealed class FailoverWorker(IHostApplicationLifetime lifetime) : Backgrou
         // Metrics are restored with a fresh token because the shutdown token may already be
         // cancelled.
         if (_metricsChanged) await RestoreAutomaticMetrics(CancellationToken.None);
-        await base.StopAsync(cancellationToken);
     }
 
     private void DrainWindowsEvents()
@@ -834,10 +836,11 @@ public sealed class FailoverWorker(IHostApplicationLifetime lifetime) : Backgrou
             RedirectStandardError = true, WindowStyle = ProcessWindowStyle.Hidden
         };
         using var process = Process.Start(info) ?? throw new InvalidOperationException("Could not start " + file);
-        // Output and error streams are read before waiting for exit so a full pipe buffer cannot
-        // block the child process.
-        var stdout = await process.StandardOutput.ReadToEndAsync(token);
+        // Output and error streams are read together before waiting for exit so a full pipe buffer
+        // cannot block the child process.
+        var output = process.StandardOutput.ReadToEndAsync(token);
         var stderr = await process.StandardError.ReadToEndAsync(token);
+        var stdout = await output;
         await process.WaitForExitAsync(token);
         if (requireSuccess && process.ExitCode != 0) throw new InvalidOperationException($"{file} failed ({process.ExitCode}): {stderr.Trim()} {stdout.Trim()}");
         return new CommandResult(stdout, stderr, process.ExitCode);

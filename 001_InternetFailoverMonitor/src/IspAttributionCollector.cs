@@ -68,10 +68,10 @@ internal static class IspAttributionCollector
             // still counts as a partial result.
             return new(parsed.Asn, parsed.Organization, parsed.CountryCode, "ipinfo-public-exit", parsed.Asn is null && parsed.Organization is null ? "attribution unavailable" : null);
         }
-        catch (Exception ex) when (ex is HttpRequestException or IOException or OperationCanceledException or System.Text.Json.JsonException)
+        catch (Exception ex) when (!token.IsCancellationRequested && ex is HttpRequestException or IOException or OperationCanceledException or System.Text.Json.JsonException)
         {
-            // Cancellation is reported as a timeout, including cancellation from the caller's own
-            // token.
+            // The timeout's cancellation is reported as a timeout; the caller's own cancellation
+            // goes up to the caller, so nothing is cached for it.
             return new(null, null, null, "ipinfo", ex is OperationCanceledException ? "timeout" : ex.GetType().Name);
         }
     }

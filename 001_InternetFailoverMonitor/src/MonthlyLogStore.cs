@@ -129,7 +129,9 @@ internal sealed class MonthlyLogStore
         {
             if (string.IsNullOrWhiteSpace(line)) continue;
             var payload = line.TrimStart('\uFEFF');
-            using var doc = JsonDocument.Parse(payload);
+            // A line that is not valid JSON, such as one cut short by a crash mid-write, is kept
+            // whole in raw_json with empty fields, so it neither stops compaction nor is lost.
+            using var doc = ParseOrEmpty(payload);
             timestamps.Add(doc.RootElement.TryGetProperty("timestamp", out var ts) ? ts.GetString() ?? "" : "");
             names.Add(doc.RootElement.TryGetProperty("eventName", out var name) ? name.GetString() ?? "" : "");
             // Rows with no data property get the JSON literal "null", so the data_json column
@@ -155,6 +157,12 @@ internal sealed class MonthlyLogStore
             // The buffers are cleared only after all four columns are written, which keeps every
             // column the same length within a group.
             timestamps.Clear(); names.Clear(); data.Clear(); raw.Clear();
+        }
+
+        static JsonDocument ParseOrEmpty(string payload)
+        {
+            try { return JsonDocument.Parse(payload); }
+            catch (JsonException) { return JsonDocument.Parse("{}"); }
         }
     }
 

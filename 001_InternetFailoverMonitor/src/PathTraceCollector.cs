@@ -38,11 +38,13 @@ internal static partial class PathTraceCollector
             info.ArgumentList.Add(timeoutMs.ToString());
             info.ArgumentList.Add(target);
             using var process = Process.Start(info) ?? throw new InvalidOperationException("Could not start tracert.exe");
-            // If the token is cancelled, the method returns "timeout" rather than throwing.
-            var output = await process.StandardOutput.ReadToEndAsync(token);
-            // Stderr is read only after stdout reaches EOF. This holds as long as the tool writes
-            // little to stderr.
+            // If the token is cancelled, the trace is ended and the method returns "timeout"
+            // rather than throwing.
+            using var kill = token.Register(() => process.Kill(true));
+            // Stdout and stderr are read together, so neither pipe can fill and block the tool.
+            var reading = process.StandardOutput.ReadToEndAsync(token);
             var error = await process.StandardError.ReadToEndAsync(token);
+            var output = await reading;
             await process.WaitForExitAsync(token);
             var hops = ParseOutput(output, family);
             // A zero exit code counts as reachable, and then the error is null.

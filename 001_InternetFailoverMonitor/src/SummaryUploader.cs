@@ -28,6 +28,7 @@ internal sealed class SummaryUploader : IDisposable
         _pending = Path.Combine(queue, "pending");
         Directory.CreateDirectory(_pending);
         var identity = Path.Combine(config.DataDirectory, "identity", "device-id.txt");
+        Directory.CreateDirectory(Path.GetDirectoryName(identity)!);
         // The device id is made once and read back afterwards, so it stays the same across
         // restarts.
         if (!File.Exists(identity)) File.WriteAllText(identity, Guid.NewGuid().ToString("N"));

@@ -81,11 +81,10 @@ internal static partial class TopologyDiscoveryCollector
                 // Owner-supplied details are appended to the probe evidence rather than replacing
                 // it, and they always raise confidence to High.
                 var evidence = localFingerprint!.Evidence.Concat(new[] { new TopologyEvidence(EvidenceSource.SiteSeed, "Gateway identity supplied by the site owner") }).ToArray();
-                // A blank but non-null manufacturer passes the ?? fallback and trims to an empty
-                // string. Only a null one falls back to the probed manufacturer, then to
-                // "Reported".
-                var mfg = reportedGatewayManufacturer?.Trim() ?? localFingerprint!.Manufacturer ?? "Reported";
-                var model = reportedGatewayModel?.Trim();
+                // A blank manufacturer falls back to the probed manufacturer, then to "Reported";
+                // a blank model counts as none.
+                var mfg = string.IsNullOrWhiteSpace(reportedGatewayManufacturer) ? localFingerprint!.Manufacturer ?? "Reported" : reportedGatewayManufacturer.Trim();
+                var model = string.IsNullOrWhiteSpace(reportedGatewayModel) ? null : reportedGatewayModel.Trim();
                 // With no model the name ends in " gateway/firewall". With a model and a
                 // manufacturer containing "Fortinet", "FortiGate " is inserted, e.g. "Fortinet
                 // Inc. FortiGate 60F".
@@ -181,9 +180,20 @@ internal static partial class TopologyDiscoveryCollector
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(token);
         cts.CancelAfter(timeout);
         // The linked source bounds both the output read and the exit wait by the timeout as well
-        // as the caller's token.
-        var output = await process.StandardOutput.ReadToEndAsync(cts.Token);
-        await process.WaitForExitAsync(cts.Token);
+        // as the caller's token. A lookup cut short ends the child and, past the timeout alone,
+        // gives no vendor prefix rather than failing the whole discovery.
+        string output;
+        try
+        {
+            output = await process.StandardOutput.ReadToEndAsync(cts.Token);
+            await process.WaitForExitAsync(cts.Token);
+        }
+        catch (OperationCanceledException)
+        {
+            process.Kill(true);
+            if (token.IsCancellationRequested) throw;
+            return null;
+        }
         var match = MacRegex().Match(output);
         // Separators are stripped and the first six hex digits kept as the vendor prefix, e.g.
         // "aa-bb-cc-11-22-33" gives "AABBCC". The full hardware address is never returned.

@@ -30,9 +30,12 @@ var events = new List<(DateTimeOffset Time, string Name)>();
 foreach (var line in lines)
 {
     if (string.IsNullOrWhiteSpace(line)) continue;
-    // A leading byte-order mark is stripped before parsing; a malformed line throws and ends the
-    // report.
-    using var doc = JsonDocument.Parse(line.TrimStart('\uFEFF'));
+    // A leading byte-order mark is stripped before parsing; a malformed line, such as one cut short
+    // by a crash mid-write, is skipped.
+    JsonDocument doc;
+    try { doc = JsonDocument.Parse(line.TrimStart('\uFEFF')); }
+    catch (JsonException) { continue; }
+    using var _ = doc;
     var root = doc.RootElement;
     // Events before the cutoff are dropped, so an outage that began before the window but ended
     // inside it is not reported.

@@ -59,7 +59,10 @@ public class LogStoreTests
         var store = new MonthlyLogStore(data, 256, 30);
         var chain = new EvidenceChain();
         Write(chain, Current(data, LastMonth), ("primary-outage-start", LastMonth), ("primary-outage-end", LastMonth.AddSeconds(90)));
+        // A line cut short by a crash mid-write.
+        File.AppendAllText(Current(data, LastMonth), "{\"eventName\":\"observ\n");
         store.Maintain(ThisMonth);
+        Assert.False(File.Exists(Current(data, LastMonth)));
         Write(chain, store.ActivePath(Now), ("primary-outage-start", Now.AddMinutes(-10)), ("observation", Now.AddMinutes(-9)), ("primary-outage-end", Now.AddMinutes(-10).AddSeconds(30)), ("primary-outage-start", Now.AddMinutes(-1)));
 
         var (exitCode, output, _) = Programs.Run("InternetFailover.OutageReport", "60", data);

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using InternetFailover.Monitor;
@@ -117,6 +118,15 @@ public class MonitorTests
         const string output = "\r\nTracing route to 1.1.1.1 over a maximum of 12 hops\r\n\r\n  1    <1 ms    <1 ms    <1 ms  192.168.100.1\r\n  2     *        *        *     Request timed out.\r\n  3    14 ms    12 ms     *     100.64.0.1\r\n\r\nTrace complete.\r\n";
         Assert.Equal([new(1, "192.168.100.1", 1, true), new(2, null, null, false), new(3, "100.64.0.1", 12, true)], PathTraceCollector.ParseOutput(output, AddressFamily.InterNetwork));
         Assert.Equal("2606:4700:4700::1111", PathTraceCollector.ParseOutput("  4    20 ms    21 ms    19 ms  2606:4700:4700::1111", AddressFamily.InterNetworkV6).Single().Address);
+    }
+
+    [Fact]
+    public async Task Command_that_fills_its_error_pipe_first_is_read_whole()
+    {
+        // 200 kB on stderr, more than its pipe holds, before anything on stdout.
+        var command = typeof(FailoverWorker).GetMethod("RunHidden", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, ["sh", "-c \"head -c 200000 /dev/zero >&2; echo done\"", new CancellationTokenSource(20_000).Token, true]);
+        await (Task)command!;
     }
 
     [Fact]

@@ -11,7 +11,6 @@ public class UploaderTests
     static FailoverConfig Config(string? endpoint, int queueMegabytes = 64)
     {
         var data = Directory.CreateTempSubdirectory().FullName;
-        Directory.CreateDirectory(Path.Combine(data, "identity"));
         return new FailoverConfig { DataDirectory = data, UploadEndpoint = endpoint, UploadTokenPath = Path.Combine(data, "identity", "upload.token"), UploadQueueMaxMegabytes = queueMegabytes };
     }
 
