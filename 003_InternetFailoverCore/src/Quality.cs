@@ -58,10 +58,12 @@ public sealed class QualityWindow
             current++;
         }
 
-        // Jitter is the mean gap between neighbouring latencies in sorted order.
-        double? jitter = successful.Length < 2
+        // Jitter is the mean gap between consecutive successful latencies, in the order they were
+        // measured.
+        var measured = items.Where(x => x.Success).Select(x => x.Milliseconds).ToArray();
+        double? jitter = measured.Length < 2
             ? null
-            : Math.Round(successful.Zip(successful.Skip(1), (a, b) => Math.Abs(b - a)).Average(), 1);
+            : Math.Round(measured.Zip(measured.Skip(1), (a, b) => Math.Abs(b - a)).Average(), 1);
 
         return new QualitySummary(
             items.Length,

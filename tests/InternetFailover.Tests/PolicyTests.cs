@@ -42,7 +42,7 @@ public class PolicyTests
         foreach (var ms in new[] { 50, 10, 40, 20, 30 }) window.Add(true, TimeSpan.FromMilliseconds(ms));
         window.Add(false, TimeSpan.Zero);
         var summary = window.Summarize();
-        Assert.Equal(new QualitySummary(9, 5, 44.44, 30, 48, 49.6, 10, 1, 3), summary);
+        Assert.Equal(new QualitySummary(9, 5, 44.44, 30, 48, 49.6, 25, 1, 3), summary);
         Assert.Throws<ArgumentOutOfRangeException>(() => new QualityWindow(1));
         Assert.Equal(new QualitySummary(0, 0, 0, null, null, null, null, 0, 0), new QualityWindow().Summarize());
     }
