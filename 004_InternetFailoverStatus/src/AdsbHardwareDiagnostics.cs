@@ -5,7 +5,7 @@ using System.Linq;
 using System.Management;
 using System.Net.NetworkInformation;
 
-namespace InternetFailover.Status;internal static class AdsbHardwareDiagnostics{public static string Describe(AdsbSnapshot s,BeastSnapshot beast){try{string name="Not detected",mfg="",serial="",driver="";using(var d=new ManagementObjectSearcher("SELECT Name,Manufacturer,PNPDeviceID,Service FROM Win32_PnPEntity WHERE Present = TRUE AND (PNPDeviceID LIKE 'USB\\\\VID_0BDA&PID_2838%' OR PNPDeviceID LIKE 'USB\\\\VID_0BDA&PID_2832%')"))foreach(ManagementObject o in d.Get()){if(ReceiverDriverPolicy.HardwareKey($"{o["PNPDeviceID"]}")==null)continue;
+namespace InternetFailover.Status;internal static class AdsbHardwareDiagnostics{public static string Describe(AdsbSnapshot s,BeastSnapshot beast){try{string name="Not detected",mfg="",serial="",driver="";using(var d=new ManagementObjectSearcher("SELECT Name,Manufacturer,PNPDeviceID,Service FROM Win32_PnPEntity WHERE Present = TRUE AND (PNPDeviceID LIKE 'USB\\\\VID_0BDA&PID_2838%' OR PNPDeviceID LIKE 'USB\\\\VID_0BDA&PID_2832%')"))using(var r=d.Get())foreach(ManagementObject o in r){using var owned=o;if(ReceiverDriverPolicy.HardwareKey($"{o["PNPDeviceID"]}")==null)continue;
 // Entries served by usbccgp are skipped so the reported driver belongs to the receiver function
 // itself.
 if($"{o["Service"]}".Equals("usbccgp",System.StringComparison.OrdinalIgnoreCase))continue;

@@ -24,6 +24,7 @@ sealed class SignalTunerControl : Forms.UserControl
     string _selectedReceiver = "default";
     string _selectedRole = "adsb";
     bool _inventoryAvailable;
+    bool _rebinding;
     string? _driverWarning;
     readonly Forms.ComboBox _vdlWindow = new() { DropDownStyle = Forms.ComboBoxStyle.DropDownList, Width = 105, Visible = false };
     readonly Vdl2HistoryReader _vdlHistory = new();
@@ -377,10 +378,15 @@ sealed class SignalTunerControl : Forms.UserControl
             // The current selection is kept across reloads by id; if that receiver is gone, the
             // first one is selected.
             var keep = (_receiverSelect.SelectedItem as ReceiverOption)?.Id ?? _selectedReceiver;
+            // The selection events the rebinding raises are ignored; the kept or first receiver is
+            // selected once afterwards.
+            _rebinding = true;
             // Clearing the data source first makes the combo box rebind to the new list even when
             // its contents are equal.
             _receiverSelect.DataSource = null; _receiverSelect.DataSource = receivers; _receiverSelect.DisplayMember = nameof(ReceiverOption.Label);
             _receiverSelect.SelectedItem = receivers.FirstOrDefault(x => x.Id == keep) ?? receivers[0];
+            _rebinding = false;
+            SelectReceiver();
         }
         catch {
             _inventoryAvailable = false;
@@ -405,9 +411,9 @@ sealed class SignalTunerControl : Forms.UserControl
 
     void SelectReceiver()
     {
-        // Rebinding on each reload raises the selection event again; returning when id and role
-        // are unchanged avoids tearing down and reconnecting the receivers every few seconds.
-        if (_receiverSelect.SelectedItem is not ReceiverOption option || (option.Id == _selectedReceiver && option.Role == _selectedRole)) return;
+        // Returning while the list is rebound or when id and role are unchanged avoids tearing down
+        // and reconnecting the receivers on every reload.
+        if (_rebinding || _receiverSelect.SelectedItem is not ReceiverOption option || (option.Id == _selectedReceiver && option.Role == _selectedRole)) return;
         // Tuning data for the previous receiver is flushed before the selection fields change.
         _tuning.Flush(_receiver.ReceiverLatitude, _receiver.ReceiverLongitude);
         _selectedReceiver = option.Id;
@@ -526,6 +532,7 @@ sealed class SignalTunerControl : Forms.UserControl
         // A new location invalidates the comparison feed, so it is cleared and the next poll is
         // due immediately.
         _global = NearbyAircraftSnapshot.Empty();
+        _globalAircraft.Clear();
         _nextGlobalPollUtc = DateTime.MinValue;
         UiDiagnosticLog.Write("receiver-location-saved", new { latitude = lat, longitude = lon, antennaHeightAglFeet = height, antennaHeightSource = source, source = address is null ? "coordinates" : "address" });
     }

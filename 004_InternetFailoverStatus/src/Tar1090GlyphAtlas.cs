@@ -110,9 +110,8 @@ internal sealed class Tar1090GlyphAtlas : IDisposable
 
     private static Bitmap LoadBitmap(Assembly assembly, string name)
     {
-        // The bitmap is created while the stream is still open and the stream is disposed on
-        // return.
-        using var stream = assembly.GetManifestResourceStream(name) ?? throw new InvalidOperationException($"{name} missing");
+        // The stream stays open for the bitmap's lifetime, as GDI+ draws from it later.
+        var stream = assembly.GetManifestResourceStream(name) ?? throw new InvalidOperationException($"{name} missing");
         return new Bitmap(stream);
     }
 

@@ -274,8 +274,10 @@ internal sealed class UsbReceiverHealthMonitor
             {
                 using var searcher = new ManagementObjectSearcher(
                     @"SELECT Name,Manufacturer,PNPDeviceID,Status,ConfigManagerErrorCode,Service FROM Win32_PnPEntity WHERE Present = TRUE AND (PNPDeviceID LIKE 'USB\\VID_0BDA&PID_2838%' OR PNPDeviceID LIKE 'USB\\VID_0BDA&PID_2832%')");
-                foreach (ManagementObject item in searcher.Get())
+                using var results = searcher.Get();
+                foreach (ManagementObject item in results)
                 {
+                    using var owned = item;
                     var deviceId = $"{item["PNPDeviceID"]}";
                     var hardware = deviceId.Split('\\').LastOrDefault() ?? "";
                     var product = $"{item["Name"]}".Trim();
@@ -302,7 +304,8 @@ internal sealed class UsbReceiverHealthMonitor
                         driverMissing));
                 }
             }
-            catch { }
+            // A failed query leaves the last snapshot and the device states as they were.
+            catch { return _latest; }
             // A device that was present last pass but missing from this query counts as a
             // transition, so an unplug shows up as instability even though it no longer appears in
             // the device list.

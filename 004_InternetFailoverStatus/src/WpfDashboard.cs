@@ -71,9 +71,10 @@ internal sealed class Vdl2HistoryReader
                 {
                     using var doc = JsonDocument.Parse(line);
                     // A missing or unparsable receivedAt falls back to the read time, which puts
-                    // that line inside any window on the next snapshot.
+                    // that line inside any window on the next snapshot. A time with a numeric
+                    // offset parses as local time and is turned back to UTC.
                     var at = doc.RootElement.TryGetProperty("receivedAt", out var a) && a.TryGetDateTime(out var d)
-                        ? d : DateTime.UtcNow;
+                        ? d.Kind == DateTimeKind.Local ? d.ToUniversalTime() : d : DateTime.UtcNow;
                     // GetProperty throws when payload is absent; the inner catch then skips just
                     // that line.
                     FindPositions(doc.RootElement.GetProperty("payload"), at, rows);

@@ -72,6 +72,12 @@ public class AdsbTabTests
         foreach (var band in new[] { "_adsbBandRate", "_uatRate", "_vdlRate" }) Assert.Matches(@"^\d+\.\d\d$", Metric(tab, band));
         Assert.True(double.Parse(Metric(tab, "_rate"), System.Globalization.CultureInfo.InvariantCulture) > 0);
         Assert.True(int.Parse(Metric(tab, "_aircraft")) >= 1);
+        // A receiver other than the first keeps its selection and connections across a reload.
+        receivers.SelectedIndex = 1;
+        var receiver = Field<object>(tab, "_receiver");
+        typeof(SignalTunerControl).GetMethod("LoadReceiverInventory", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(tab, null);
+        Assert.Equal("uat", ((ReceiverOption)receivers.SelectedItem).Role);
+        Assert.Same(receiver, Field<object>(tab, "_receiver"));
     }));
 
     [FieldFact]
