@@ -104,7 +104,7 @@ public class WindowTests
         var service = Path.Combine(data, "service");
         Directory.CreateDirectory(Path.Combine(data, "identity"));
         Directory.CreateDirectory(service);
-        foreach (var file in Directory.GetFiles(Path.Combine(FieldFixture.Root, "001_InternetFailoverMonitor", "bin", "Debug", "net10.0")))
+        foreach (var file in Directory.GetFiles(Path.Combine(FieldFixture.Root, "InternetFailover.Monitor", "bin", "Debug", "net10.0")))
             File.Copy(file, Path.Combine(service, Path.GetFileName(file)));
         File.WriteAllText(Path.Combine(service, "failover.json"), JsonSerializer.Serialize(new { DryRun = true, MaxIterations = 30, ProbeIntervalSeconds = 2, DataDirectory = data, UploadTokenPath = Path.Combine(data, "identity", "upload.token") }));
         var process = FieldFixture.Start("dotnet " + Path.Combine(service, "InternetFailover.Monitor.dll"));
