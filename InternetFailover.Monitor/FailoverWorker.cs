@@ -9,7 +9,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using InternetFailover.Core;
-using InternetFailover.Monitor;
 
 namespace InternetFailover.Monitor;
 
@@ -1293,9 +1292,9 @@ public sealed class FailoverWorker(IHostApplicationLifetime lifetime) : Backgrou
             _bothDownStarted = now;
             Log("both-paths-down-start", new { startedAt = now });
         }
-        else if (!bothDown && _bothDownStarted is { } bstarted)
+        else if (!bothDown && _bothDownStarted is { } bothStarted)
         {
-            Log("both-paths-down-end", new { startedAt = bstarted, endedAt = now, durationSeconds = Math.Round((now - bstarted).TotalSeconds, 1) });
+            Log("both-paths-down-end", new { startedAt = bothStarted, endedAt = now, durationSeconds = Math.Round((now - bothStarted).TotalSeconds, 1) });
             _bothDownStarted = null;
         }
     }

@@ -17,10 +17,9 @@ internal static partial class PathTraceCollector
         var clock = Stopwatch.StartNew();
         try
         {
-            var executable = "tracert.exe";
             // Any family other than IPv6 is traced with -4.
-            var family4 = family == AddressFamily.InterNetworkV6 ? "-6" : "-4";
-            var info = new ProcessStartInfo(executable)
+            var familySwitch = family == AddressFamily.InterNetworkV6 ? "-6" : "-4";
+            var info = new ProcessStartInfo("tracert.exe")
             {
                 UseShellExecute = false,
                 CreateNoWindow = true,
@@ -28,7 +27,7 @@ internal static partial class PathTraceCollector
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
-            info.ArgumentList.Add(family4);
+            info.ArgumentList.Add(familySwitch);
             // -d skips name resolution, so each hop line shows bare addresses for the regexes to
             // pick up.
             info.ArgumentList.Add("-d");

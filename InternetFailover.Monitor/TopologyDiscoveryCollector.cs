@@ -44,7 +44,7 @@ internal static partial class TopologyDiscoveryCollector
             // An access-point node is added only for Wi-Fi adapters.
             if (nic?.NetworkInterfaceType == NetworkInterfaceType.Wireless80211) nodes.Add(new(TopologyRole.AccessPoint, "Wi-Fi access point", null, null, EvidenceConfidence.High, new[]{new TopologyEvidence(EvidenceSource.WindowsApi, "The active LAN interface uses Wi-Fi")}, "The access point may be integrated with the router or may be a separate mesh/access-point layer."));
 
-            GatewayFingerprint? localFingerprint = new(null, null, "Local gateway/router", EvidenceConfidence.Unknown, Array.Empty<TopologyEvidence>());
+            GatewayFingerprint localFingerprint = new(null, null, "Local gateway/router", EvidenceConfidence.Unknown, Array.Empty<TopologyEvidence>());
             string? localObservationFingerprint = null;
             var localObservationBase = new HardwareFingerprintObservation(null, null, null, null, null);
             bool hardwareFingerprintMatched = false;
@@ -69,7 +69,7 @@ internal static partial class TopologyDiscoveryCollector
                 // definition overrides the resolver at equal confidence. Only when it does not
                 // win, and at least one raw observation is non-blank, is a local observation
                 // fingerprint recorded.
-                if (matchedHardware is not null && matchedHardware.Confidence >= localFingerprint!.Confidence)
+                if (matchedHardware is not null && matchedHardware.Confidence >= localFingerprint.Confidence)
                     localFingerprint = new(matchedHardware.Manufacturer, matchedHardware.Model,
                         matchedHardware.DisplayName, matchedHardware.Confidence, matchedHardware.Evidence);
                 else if (new[] { oui, identity.Server, identity.Title, identity.CertificateSubject, identity.CertificateIssuer }.Any(x => !string.IsNullOrWhiteSpace(x)))
@@ -80,10 +80,10 @@ internal static partial class TopologyDiscoveryCollector
             {
                 // Owner-supplied details are appended to the probe evidence rather than replacing
                 // it, and they always raise confidence to High.
-                var evidence = localFingerprint!.Evidence.Concat(new[] { new TopologyEvidence(EvidenceSource.SiteSeed, "Gateway identity supplied by the site owner") }).ToArray();
+                var evidence = localFingerprint.Evidence.Concat(new[] { new TopologyEvidence(EvidenceSource.SiteSeed, "Gateway identity supplied by the site owner") }).ToArray();
                 // A blank manufacturer falls back to the probed manufacturer, then to "Reported";
                 // a blank model counts as none.
-                var mfg = string.IsNullOrWhiteSpace(reportedGatewayManufacturer) ? localFingerprint!.Manufacturer ?? "Reported" : reportedGatewayManufacturer.Trim();
+                var mfg = string.IsNullOrWhiteSpace(reportedGatewayManufacturer) ? localFingerprint.Manufacturer ?? "Reported" : reportedGatewayManufacturer.Trim();
                 var model = string.IsNullOrWhiteSpace(reportedGatewayModel) ? null : reportedGatewayModel.Trim();
                 // With no model the name ends in " gateway/firewall". With a model and a
                 // manufacturer containing "Fortinet", "FortiGate " is inserted, e.g. "Fortinet
@@ -91,11 +91,11 @@ internal static partial class TopologyDiscoveryCollector
                 var name = model is null ? mfg + " gateway/firewall" : mfg + " " + (mfg.Contains("Fortinet", StringComparison.OrdinalIgnoreCase) ? "FortiGate " : "") + model;
                 localFingerprint = new GatewayFingerprint(mfg, model, name, EvidenceConfidence.High, evidence);
             }
-            nodes.Add(new(TopologyRole.RouterFirewall, localFingerprint!.DisplayName, localFingerprint.Manufacturer, localFingerprint.Model, localFingerprint.Confidence, localFingerprint.Evidence, null, gatewayHealthy));
+            nodes.Add(new(TopologyRole.RouterFirewall, localFingerprint.DisplayName, localFingerprint.Manufacturer, localFingerprint.Model, localFingerprint.Confidence, localFingerprint.Evidence, null, gatewayHealthy));
 
             // Only non-link-local IPv6 addresses count as global capability; a missing adapter
             // yields false.
-            bool hasIpv6Corporate = nic?.GetIPProperties().UnicastAddresses.Any(x => x.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 && !x.Address.IsIPv6LinkLocal) == true;
+            bool hasGlobalIpv6 = nic?.GetIPProperties().UnicastAddresses.Any(x => x.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 && !x.Address.IsIPv6LinkLocal) == true;
             bool routedIpv6 = traceIpv6?.Hops.Any(x => x.Responded) == true;
             // The first up tunnel interface with any unicast address is taken, regardless of which
             // adapter was measured.
@@ -131,7 +131,7 @@ internal static partial class TopologyDiscoveryCollector
                 null, null,
                 trace?.Hops.Any(x => x.Responded) == true ? EvidenceConfidence.Moderate : EvidenceConfidence.Unknown,
                 trace?.Hops.Any(x => x.Responded) == true ? new[]{new TopologyEvidence(EvidenceSource.PathTrace, "Bounded path trace produced responding hops")} : Array.Empty<TopologyEvidence>(),
-                routedIpv6 ? "Both IPv4 and IPv6 routed paths produced responding hops." : hasIpv6Corporate ? "The LAN has global IPv6 capability, but no responding IPv6 routed path was confirmed." : null));
+                routedIpv6 ? "Both IPv4 and IPv6 routed paths produced responding hops." : hasGlobalIpv6 ? "The LAN has global IPv6 capability, but no responding IPv6 routed path was confirmed." : null));
 
             // The generic "attribution unavailable" result is treated as no error, so only
             // unexpected attribution failures are surfaced.
