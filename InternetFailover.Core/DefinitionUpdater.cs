@@ -17,7 +17,7 @@ public static class DefinitionUpdater
     static readonly SemaphoreSlim Gate = new(1, 1);
     static readonly HashSet<string> AllowedKinds = new(["hardware", "modems", "isp", "adsb", "language"]);
     const int MaxManifestBytes = 64 * 1024;
-    const int MaxPackageBytes = 2 * 1024 * 1024;
+    internal const int MaxPackageBytes = 2 * 1024 * 1024;
     public static string RootDirectory { get; } = AppPaths.Definitions;
     public static string StatusPath => Path.Combine(RootDirectory, "status.json");
     public static DefinitionUpdateStatus ReadStatus()
@@ -165,8 +165,8 @@ public static class DefinitionUpdater
     {
         using var response = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, token); response.EnsureSuccessStatusCode();
         if (response.Content.Headers.ContentLength > maximum) throw new InvalidDataException("Definition response is too large.");
-        using var input = await response.Content.ReadAsStreamAsync(token); using var output = new MemoryStream(); var buffer = new byte[16 * 1024]; int total = 0; int shortCount;
-        while ((shortCount = await input.ReadAsync(buffer, token)) > 0) { total += shortCount; if (total > maximum) throw new InvalidDataException("Definition response is too large."); output.Write(buffer, 0, shortCount); }
+        using var input = await response.Content.ReadAsStreamAsync(token); using var output = new MemoryStream(); var buffer = new byte[16 * 1024]; int total = 0; int read;
+        while ((read = await input.ReadAsync(buffer, token)) > 0) { total += read; if (total > maximum) throw new InvalidDataException("Definition response is too large."); output.Write(buffer, 0, read); }
         return output.ToArray();
     }
     static HttpClient CreateClient() { var client = new HttpClient { Timeout = TimeSpan.FromSeconds(20) }; client.DefaultRequestHeaders.UserAgent.ParseAdd("NorleZo-Definitions/1.0"); return client; }

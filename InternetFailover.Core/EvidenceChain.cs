@@ -20,10 +20,9 @@ public sealed class EvidenceChain
         string material = JsonSerializer.Serialize(envelope);
         string hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(material))).ToLowerInvariant();
         _previousHash = hash;
-        string full = material;
         // The hash is appended as the final property so Verify can strip it and rebuild the exact
         // hashed text.
-        return full[..^1] + ",\"hash\":" + JsonSerializer.Serialize(hash) + "}";
+        return material[..^1] + ",\"hash\":" + JsonSerializer.Serialize(hash) + "}";
     }
 
     /// <summary>

@@ -89,8 +89,8 @@ public static class HardwareDefinitionValidator {
                 // Every character other than whitespace, ':' or '-' must be a hex digit, and the
                 // hex count must be 6, 7 or 9. Example: "00:1A:2B" has six digits and passes.
                 var hexadecimal = text.Count(char.IsAsciiHexDigit);
-                var separators = text.Count(c => !char.IsWhiteSpace(c) && c != ':' && c != '-');
-                if (hexadecimal != separators || hexadecimal is not (6 or 7 or 9)) {
+                var nonSeparators = text.Count(c => !char.IsWhiteSpace(c) && c != ':' && c != '-');
+                if (hexadecimal != nonSeparators || hexadecimal is not (6 or 7 or 9)) {
                     throw new InvalidDataException("OUI prefixes must be valid MA-L, MA-M, or MA-S hexadecimal prefixes.");
                 }
             }

@@ -52,7 +52,7 @@ public sealed class HardwareFingerprintCatalog
             var path = Path.Combine(packageDirectory, "hardware.json");
             // Files over 2 MiB are rejected before reading, so an oversized definition never
             // reaches memory.
-            if (new FileInfo(path).Length > 2097152L) return Empty;
+            if (new FileInfo(path).Length > DefinitionUpdater.MaxPackageBytes) return Empty;
             var bytes = File.ReadAllBytes(path);
             // The file is parsed only when its SHA-256 hex matches the hash in current.json,
             // compared case-insensitively.
