@@ -18,11 +18,11 @@ mfg=o["Manufacturer"]?.ToString()??"";serial=$"{o["PNPDeviceID"]}".Split('\\').L
 var listeners=IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Select(x=>x.Port).ToHashSet();
 string dongle=name=="Not detected"?"USB dongle: not detected":$"USB dongle: {name} | {mfg} | serial {serial} | {driver} driver";
 string decode=$"Decoder: {(decoder?"dump1090 running":"not running")} | SBS 30003: {(listeners.Contains(30003)?"listening":"closed")} | Beast 30005: {(listeners.Contains(30005)?"listening":"closed")}";
-string adifsb=s.LastMessageUtc is DateTime x?$"last SBS {x.ToLocalTime():T}":"no SBS messages yet";
-string adifbeast=beast.Bytes>0? $"Beast bytes {beast.Bytes:N0}, last {beast.LastDataUtc?.ToLocalTime():T}":"no Beast bytes yet";
+string sbsActivity=s.LastMessageUtc is DateTime x?$"last SBS {x.ToLocalTime():T}":"no SBS messages yet";
+string beastActivity=beast.Bytes>0? $"Beast bytes {beast.Bytes:N0}, last {beast.LastDataUtc?.ToLocalTime():T}":"no Beast bytes yet";
 // Beast byte counts are shown only when no SBS messages arrived, to tell a silent antenna from a
 // stopped SBS feed.
-string signal=s.TotalMessages>0?$"Messages since launch: {s.TotalMessages:N0} | {adifsb} | last aircraft {s.LastAircraft}":$"Signal data: {adifbeast} — check antenna/cable if this remains zero";
+string signal=s.TotalMessages>0?$"Messages since launch: {s.TotalMessages:N0} | {sbsActivity} | last aircraft {s.LastAircraft}":$"Signal data: {beastActivity} — check antenna/cable if this remains zero";
 // Any WMI or process query failure becomes a single readable line instead of an exception in the
 // status panel.
 return dongle+Environment.NewLine+decode+Environment.NewLine+signal;}catch(Exception ex){return "Receiver diagnostics unavailable: "+ex.Message;}} }

@@ -225,11 +225,11 @@ internal sealed class AircraftMapControl : Control
                 // Rows above or below the Mercator square do not exist. Columns instead wrap
                 // around the antimeridian, e.g. x=-1 at n=8 becomes 7.
                 if (y < 0 || y >= n) continue;
-                var x2 = ((x % n) + n) % n;
+                var wrappedX = ((x % n) + n) % n;
                 var px = x * 256 - center.X + Width / 2;
                 var py = y * 256 - center.Y + Height / 2;
                 var layer = _hybrid ? "sat" : "street";
-                var key = $"{layer}/{_zoom}/{x2}/{y}";
+                var key = $"{layer}/{_zoom}/{wrappedX}/{y}";
                 if (_tiles.TryGetValue(key, out var tile)) g.DrawImage(tile, px, py, 256, 256);
                 else
                 {
@@ -237,7 +237,7 @@ internal sealed class AircraftMapControl : Control
                     g.FillRectangle(b, px, py, 256, 256);
                     // A checker placeholder is drawn while the tile loads. The paint after the
                     // download shows the real image.
-                    LoadTile(key, _zoom, x2, y);
+                    LoadTile(key, _zoom, wrappedX, y);
                 }
             }
         }
@@ -311,11 +311,11 @@ internal sealed class AircraftMapControl : Control
         _hits.Add((new RectangleF(p.X - 14, p.Y - 14, 28, 28), a));
         // Rotation is applied around the aircraft point and then undone, so the glyph is drawn
         // heading-up without affecting later drawing.
-        var state2 = g.Save();
+        var saved = g.Save();
         g.TranslateTransform(p.X, p.Y);
         g.RotateTransform((float)(a.TrackDegrees ?? 0));
         _glyphs.Draw(g, a);
-        g.Restore(state2);
+        g.Restore(saved);
         if (a.IsLocal)
         {
             var label = string.IsNullOrWhiteSpace(a.Flight) ? a.Hex : a.Flight!;

@@ -54,8 +54,8 @@ internal static class HealthReportFormatter
                 .Select(x => x.GetString())
                 .Where(x => !string.IsNullOrWhiteSpace(x))));
             Line(b, "Independent web checks", Bool(primary, "Healthy") ? "responding normally" : "failed or incomplete");
-            if (TryProperty(primary, "Probes", out var probesMore))
-                foreach (var probe in Items(probesMore))
+            if (TryProperty(primary, "Probes", out var probes))
+                foreach (var probe in Items(probes))
                     Line(b, "  " + Text(probe, "Name"), $"{(Bool(probe, "Success") ? "passed" : "failed")}; total {DurationMs(probe, "Elapsed")} ms; connection {Number(probe, "TcpConnectMs")} ms; server/TLS {Number(probe, "TlsAndServerMs")} ms");
         }
 

@@ -206,11 +206,11 @@ sealed class SignalTunerControl : Forms.UserControl
         _map.SetData(_receiver.ReceiverLatitude, _receiver.ReceiverLongitude, mapAircraft, snapshot.RangeByBearingNm);
         // Only feed aircraft within 50 nm and above 500 ft are scored; a missing distance defaults
         // to 999 so it is excluded, and a missing altitude defaults to 0 so it is excluded too.
-        var score = nearby.Where(x => x.DistanceNm.GetValueOrDefault(999) <= 50 && x.AltitudeFeet.GetValueOrDefault() > 500).ToArray();
-        var matched = score.Count(x => localHex.Contains(x.Hex));
+        var eligible = nearby.Where(x => x.DistanceNm.GetValueOrDefault(999) <= 50 && x.AltitudeFeet.GetValueOrDefault() > 500).ToArray();
+        var matched = eligible.Count(x => localHex.Contains(x.Hex));
         // With no eligible aircraft the score is null and shown as a dash rather than 0%, for
         // example 7 matched of 10 eligible gives 70%.
-        double? scorePercent = score.Length == 0 ? null : 100d * matched / score.Length;
+        double? scorePercent = eligible.Length == 0 ? null : 100d * matched / eligible.Length;
         SetMetric(_score, scorePercent is { } p ? $"{p:0}%" : "—");
         // Scores are folded into history only once per new feed snapshot; the UI refreshes every
         // 250 or 500 ms but the feed changes about every 10 to 12 seconds, so without this check
@@ -222,14 +222,14 @@ sealed class SignalTunerControl : Forms.UserControl
             while (_recentScores.Count > 30) _recentScores.Dequeue();
             // The session figure is pooled over all eligible aircraft, not an average of
             // percentages, so a poll with 20 aircraft weighs more than one with 2.
-            _sessionEligible += score.Length;
+            _sessionEligible += eligible.Length;
             _sessionMatched += matched;
         }
         var confidence = _recentScores.Count == 0 ? "building score history"
             : $"5-min {_recentScores.Average():0}% · session {(_sessionEligible > 0 ? 100d*_sessionMatched/_sessionEligible : 0):0}%";
         var comparisonCount = nearby.Count(x => x.DistanceNm.GetValueOrDefault(999) > 50);
         var age = _global.ReceivedAt == DateTimeOffset.MinValue ? _global.Error ?? "waiting" : $"updated {(DateTimeOffset.Now - _global.ReceivedAt).TotalSeconds:0}s ago";
-        SetTextIfChanged(_comparison, $"Comparison network: {matched}/{score.Length} matched within 50 nm · {comparisonCount} fresh comparison aircraft at 50–150 nm · {confidence} · {age}");
+        SetTextIfChanged(_comparison, $"Comparison network: {matched}/{eligible.Length} matched within 50 nm · {comparisonCount} fresh comparison aircraft at 50–150 nm · {confidence} · {age}");
         // Polling needs a receiver location and waits for the jittered next poll time; the flag
         // keeps a slow request from overlapping with a new one, since the fetch is started without
         // awaiting it.
@@ -249,7 +249,7 @@ sealed class SignalTunerControl : Forms.UserControl
             _tuning.Add(
                 snapshot,
                 beastSnapshot,
-                score.Length,
+                eligible.Length,
                 matched,
                 scorePercent,
                 _receiver.ReceiverLatitude,
@@ -288,8 +288,7 @@ sealed class SignalTunerControl : Forms.UserControl
         // Indexes follow the window list order; any other index falls back to one hour.
         var hours = _vdlWindow.SelectedIndex switch { 1 => 12d, 2 => 24d, _ => 1d };
         var aircraft = _vdlHistory.Snapshot(TimeSpan.FromHours(hours));
-        var history = new double[36];
-        _map.SetData(_receiver.ReceiverLatitude, _receiver.ReceiverLongitude, aircraft, history);
+        _map.SetData(_receiver.ReceiverLatitude, _receiver.ReceiverLongitude, aircraft, new double[36]);
         SetMetric(_rate, "—");
         SetMetric(_aircraft, aircraft.Select(x => x.Hex).Distinct().Count().ToString());
         SetMetric(_range, "—");
@@ -366,13 +365,13 @@ sealed class SignalTunerControl : Forms.UserControl
                 var role = item.GetProperty("role").GetString() ?? "unknown";
                 var itemId = item.GetProperty("receiverId").GetString() ?? "";
                 var product = item.TryGetProperty("product", out var productValue) ? productValue.GetString() ?? "USB receiver" : "USB receiver";
-                var sePort = item.TryGetProperty("sbsPort", out var sbs) ? sbs.GetInt32() : 0;
-                var bePort = item.TryGetProperty("beastPort", out var beast) ? beast.GetInt32() : 0;
-                var v2Port = item.TryGetProperty("vdl2Port", out var vdl2) ? vdl2.GetInt32() : 0;
+                var sbsPort = item.TryGetProperty("sbsPort", out var sbs) ? sbs.GetInt32() : 0;
+                var beastPort = item.TryGetProperty("beastPort", out var beast) ? beast.GetInt32() : 0;
+                var vdl2Port = item.TryGetProperty("vdl2Port", out var vdl2) ? vdl2.GetInt32() : 0;
                 var shortId = itemId[..Math.Min(8, itemId.Length)];
                 var roleLabel = role == "vdl2" ? "VDL2 136.975 MHz" : role == "uat" ? "UAT 978 MHz" : "ADS-B 1090 MHz";
                 var simpleProduct = FriendlyReceiverProduct(product);
-                receivers.Add(new(itemId, role, sePort, bePort, v2Port, $"{simpleProduct} · {roleLabel} · {shortId}"));
+                receivers.Add(new(itemId, role, sbsPort, beastPort, vdl2Port, $"{simpleProduct} · {roleLabel} · {shortId}"));
             }
             if (receivers.Count == 0) { ClearReceiverSelection(); return; }
             // The current selection is kept across reloads by id; if that receiver is gone, the

@@ -75,14 +75,13 @@ internal sealed class TuningSummaryCollector
         // Only a window with enough samples, healthy connectivity, enough eligible decodes
         // and a measured uplink opportunity counts as comparison evidence.
         var ready = rows.Length >= 120 && connectedPercent >= 90 && eligibleDecodes >= 300 && opportunity.Median is not null;
-        var phase = hardware.TrialPhase;
         // Rounded to one decimal place, so the profile id depends only on the coarse location.
-        var location3 = lat is null || lon is null ? "unknown" : $"{Math.Round(lat.Value, 1):0.0},{Math.Round(lon.Value, 1):0.0}";
+        var roundedLocation = lat is null || lon is null ? "unknown" : $"{Math.Round(lat.Value, 1):0.0},{Math.Round(lon.Value, 1):0.0}";
         var receiverId = rows.LastOrDefault()?.ReceiverId ?? "unknown";
         // The profile id is built from rounded location, receiver, family, gain and decoder
         // version. A change in any of them gives a new id, which keeps comparisons within one
         // setup.
-        var reception = Hash($"{location3}|{receiverId}|{hardware.ReceiverFamily}|{hardware.GainValue}|{hardware.DecoderVersion}");
+        var profileId = Hash($"{roundedLocation}|{receiverId}|{hardware.ReceiverFamily}|{hardware.GainValue}|{hardware.DecoderVersion}");
         // Weighted score clamped to 0–100. Range is scaled so 50 nm reaches the 100 cap. Example:
         // opportunity 80, signal 40, range P90 30 nm gives 52 + 8 + 9 = 69.
         var healthScore = opportunity.Median is null ? null :
@@ -95,7 +94,7 @@ internal sealed class TuningSummaryCollector
             receiverFamily = hardware.ReceiverFamily, driver = hardware.DriverProvider, driverVersion = hardware.DriverVersion,
             decoderVersion = hardware.DecoderVersion, usbDeviceId = linkage.DeviceId, receiverId, receivers = linkage.Receivers,
             usbHealth,
-            gainMode = hardware.GainMode, gainValue = hardware.GainValue, receptionProfileId = reception, trialPhase = phase,
+            gainMode = hardware.GainMode, gainValue = hardware.GainValue, receptionProfileId = profileId, trialPhase = hardware.TrialPhase,
             receiverLocation = lat is null || lon is null ? null : new { latitude = lat.Value, longitude = lon.Value, height = location.HeightFeet, heightSource = location.HeightSource },
             coarseLocation = lat is null || lon is null ? null : new { latitude = Math.Round(lat.Value, 1), longitude = Math.Round(lon.Value, 1) },
             utcWeekday = at.UtcDateTime.DayOfWeek.ToString(), utcHalfHour = at.UtcDateTime.Hour*2 + (at.Minute >= 30 ? 1 : 0),
@@ -171,14 +170,14 @@ internal sealed class TuningSummaryCollector
         } catch {}
         try
         {
-            using var doc2 = JsonDocument.Parse(File.ReadAllText(@"C:\ProgramData\WelmeRen\receivers.json"));
-            foreach (var r in doc2.RootElement.GetProperty("receivers").EnumerateArray())
+            using var doc = JsonDocument.Parse(File.ReadAllText(@"C:\ProgramData\WelmeRen\receivers.json"));
+            foreach (var r in doc.RootElement.GetProperty("receivers").EnumerateArray())
             {
-                string role = r.TryGetProperty("role", out var v) ? v.GetString() ?? "unknown" : "unknown";
-                string id = r.TryGetProperty("receiverId", out var v2) ? v2.GetString() ?? "" : "";
-                int sbs = r.TryGetProperty("sbsPort", out var v3) ? v3.GetInt32() : 0;
-                int beast = r.TryGetProperty("beastPort", out var v4) ? v4.GetInt32() : 0;
-                int vdl2 = r.TryGetProperty("vdl2Port", out var v5) ? v5.GetInt32() : 0;
+                string role = r.TryGetProperty("role", out var roleValue) ? roleValue.GetString() ?? "unknown" : "unknown";
+                string id = r.TryGetProperty("receiverId", out var idValue) ? idValue.GetString() ?? "" : "";
+                int sbs = r.TryGetProperty("sbsPort", out var sbsValue) ? sbsValue.GetInt32() : 0;
+                int beast = r.TryGetProperty("beastPort", out var beastValue) ? beastValue.GetInt32() : 0;
+                int vdl2 = r.TryGetProperty("vdl2Port", out var vdl2Value) ? vdl2Value.GetInt32() : 0;
                 // Entries without a receiverId are skipped. A non-integer port throws and leaves
                 // only the entries gathered so far.
                 if (id.Length > 0) receivers.Add(new { receiverId = id, role, sbsPort = sbs, beastPort = beast, vdl2Port = vdl2 });
@@ -225,20 +224,20 @@ internal sealed class TuningSummaryCollector
     private static void Spool(object payload, DateTimeOffset at)
     {
         try {
-            var key = AppPaths.DeviceId;
-            if (!File.Exists(key)) return;
+            var devicePath = AppPaths.DeviceId;
+            if (!File.Exists(devicePath)) return;
             // Nothing is queued without a device id of 16 to 64 characters, though the local log
             // is still written.
-            var device = File.ReadAllText(key).Trim(); if (device.Length < 16 || device.Length > 64) return;
+            var device = File.ReadAllText(devicePath).Trim(); if (device.Length < 16 || device.Length > 64) return;
             var dir = Path.Combine(AppPaths.Queue, "pending"); Directory.CreateDirectory(dir);
             // The timestamp prefix makes queued files sort by capture time, and the GUID keeps
             // names unique within a millisecond.
             var id = Guid.NewGuid().ToString("N"); var file = Path.Combine(dir, $"{at.UtcDateTime:yyyyMMddTHHmmssfff}-{id}.json");
             var tmp = file + ".tmp";
-            var b = new { schemaVersion=1, eventId=id, deviceId=device, siteId="unconfigured-site", capturedAtUtc=at.UtcDateTime, type="adsb-tuning-summary", payload };
+            var envelope = new { schemaVersion=1, eventId=id, deviceId=device, siteId="unconfigured-site", capturedAtUtc=at.UtcDateTime, type="adsb-tuning-summary", payload };
             // Writes to a .tmp file first and then moves it into place, so a reader of the pending
             // folder never sees a partly written event.
-            File.WriteAllText(tmp, JsonSerializer.Serialize(b), new UTF8Encoding(false)); File.Move(tmp, file);
+            File.WriteAllText(tmp, JsonSerializer.Serialize(envelope), new UTF8Encoding(false)); File.Move(tmp, file);
         } catch {}
     }
 }

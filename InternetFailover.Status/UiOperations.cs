@@ -9,8 +9,6 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Management;
 using System.Security.Principal;
-using System.Drawing.Imaging;
-using Net = System.Net;
 using InternetFailover.Core;
 namespace InternetFailover.Status;
 
@@ -217,7 +215,7 @@ internal static class UpdateChecker
         // signature inspection can allocate or parse unbounded input.
         using var response = await Http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, token);
         response.EnsureSuccessStatusCode();
-        if (response.Content.Headers.ContentLength > 256L * 1024 * 1024)
+        if (response.Content.Headers.ContentLength > ManualUpdatePolicy.MaximumInstallerBytes)
             throw new InvalidDataException("Update is too large.");
         using (var input = await response.Content.ReadAsStreamAsync(token))
         using (var output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None))
@@ -230,7 +228,7 @@ internal static class UpdateChecker
                 total +=read;
                 // The running total enforces the 256 MiB cap even when Content-Length is absent or
                 // understated.
-                if (total > 256L * 1024 * 1024) throw new InvalidDataException("Update is too large.");
+                if (total > ManualUpdatePolicy.MaximumInstallerBytes) throw new InvalidDataException("Update is too large.");
                 await output.WriteAsync(buffer.AsMemory(0, read), token);
             }
         }
