@@ -28,8 +28,8 @@ if(max<=0){
 var message=!ReceiverConnected ? "Waiting for the local ADS-B receiver" :
             !LocationConfigured ? "Set receiver location to calculate range and direction" :
             "Dongle and decoder found; waiting for aircraft messages";
-var z=e.Graphics.MeasureString(message,Font);
-e.Graphics.DrawString(message,Font,Brushes.DimGray,c.X-z.Width/2,c.Y-z.Height/2);
+var size=e.Graphics.MeasureString(message,Font);
+e.Graphics.DrawString(message,Font,Brushes.DimGray,c.X-size.Width/2,c.Y-size.Height/2);
 return;
 }
 // 0° north, 10° sectors clockwise
